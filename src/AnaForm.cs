@@ -230,6 +230,13 @@ public partial class AnaForm : Form
         // Creating the WebView2 environment is asynchronous, so it starts on Load rather than in
         // the constructor.
         Load += async (_, _) => await WebBaslat();
+        // Pencerenin kapatma düğmesi önce sayfada sorar; CikisYap ve çıkış navigasyonunun kapatışları geçer
+        FormClosing += (_, e) =>
+        {
+            if (kapatOnayli || AktifCore is null) return;
+            e.Cancel = true;
+            ProgramiKapatSor();
+        };
         FormClosed += (_, _) =>
         {
             barkod.Dispose();

@@ -48,7 +48,7 @@ public partial class AnaForm
         {
             try
             {
-                string klasor = BIO.Path.GetDirectoryName(Environment.ProcessPath ?? "") ?? "";
+                string klasor = BIO.Path.GetDirectoryName(Guncelleyici.ExeYolu()) ?? "";
                 if (BIO.File.Exists(BIO.Path.Combine(klasor, "hizmet.ps1")))
                     BIO.File.WriteAllText(BIO.Path.Combine(klasor, "yedek.flag"), DateTime.Now.ToString("s"));
             }
@@ -458,6 +458,13 @@ public partial class AnaForm
 
     private void PerdeKur()
     {
+        kasaPerde = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(33, 37, 41) };
+        kasaPerde.Controls.Add(new Label
+        {
+            Text = "Giriş yapılıyor, lütfen bekleyin…", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter,
+            ForeColor = Color.White, Font = new Font("Segoe UI", 14f)
+        });
+        icerik.Controls.Add(kasaPerde);
     }
 
     private void PerdeKaldir(string neden)
@@ -470,6 +477,8 @@ public partial class AnaForm
 
     private static void KasaGunluk(string satir)
     {
+        try { BIO.File.AppendAllText(BIO.Path.Combine(Ayarlar.Klasor(), "kasa.log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + "  " + satir + Environment.NewLine); }
+        catch { }
     }
 
     internal void DenemeBetik(string js)

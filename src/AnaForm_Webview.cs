@@ -131,7 +131,7 @@ public partial class AnaForm
             // ZoomSenkron for 2 seconds.
             ZoomUygula(s);
             s.ZoomYalit = false;
-            s.NavBitisTick = Environment.TickCount64;
+            s.NavBitisTick = Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000);
             if (cikisIstendi)
             {
                 KasaGunluk("cikis yapildi — kabugun giris ekranina donuluyor");
@@ -156,21 +156,37 @@ public partial class AnaForm
                 {
                     // Automatic sign-in stops after 3 submissions, so a wrong password cannot keep
                     // resubmitting the form on every reload.
+                    string sonuc = "no-form";
                     if (otoGirisSayaci < OtoGirisEnFazla)
                     {
-                        string sonuc = await OtomatikGiris(s.Web);
+                        sonuc = await OtomatikGiris(s.Web);
                         KasaGunluk("otomatik giris sonucu = " + sonuc);
                         if (sonuc == "submitted") { otoGirisSayaci++; kasayaGidildi = false; }
                         if (sonuc == "submitted" || sonuc == "no-form") girisGonderildi = true;
                     }
+                    else if (await s.Web.CoreWebView2.ExecuteScriptAsync("!!document.getElementById('loginForm')") == "true")
+                    {
+                        sonuc = "form-acik";
+                        PerdeKaldir("giris formu " + OtoGirisEnFazla + " denemeden sonra hala acik");
+                    }
+                    string bekle = "";
                     // Şube listesi sunucudan gelene dek firma seçimi en fazla 6 kez denenir
                     for (int i = 0; i < 6; i++)
                     {
-                        var bekle = await FirmaSecTamamla(s.Web);
+                        bekle = await FirmaSecTamamla(s.Web);
                         if (bekle != "sube-bekleniyor") { KasaGunluk("firma secimi = " + bekle); break; }
                         await Task.Delay(400);
                     }
+                    // Programın tek başına yapamadığı seçimde kullanıcı beklenir
+                    if (bekle.StartsWith("coklu-") || bekle == "yil-yok" || bekle == "dugme-yok") PerdeKaldir("firma secimi: " + bekle);
+                    // Giriş ve firma seçimi bitti: ilk sekme bir kez kasa ekranına gider, o yüklenince perde kalkar
+                    else if (bekle == "sayfa-degil" && sonuc == "no-form" && girisGonderildi && ErpKokenMi(s.Web.CoreWebView2.Source))
+                    {
+                        if (!kasayaGidildi) { kasayaGidildi = true; s.Web.CoreWebView2.Navigate(KasaAdresi()); }
+                        else PerdeKaldir("kasa ekrani acildi");
+                    }
                 }
+                else PerdeKaldir("ilk sayfa yuklenemedi");
             }
         };
 
@@ -197,6 +213,7 @@ public partial class AnaForm
             x.Kapat.BackColor = x.Kutu.BackColor;   // kapatma düğmesi kutunun rengini alır
         }
         s.Web.BringToFront();
+        kasaPerde?.BringToFront();
         ZoomUygula(s);
         try { s.Web.Focus(); } catch { }
     }
@@ -204,7 +221,7 @@ public partial class AnaForm
     /// <summary>
     /// A tab counts as settling while it is navigating and for 2000 ms after navigation ends.
     /// </summary>
-    private static bool Yerlesiyor(Sekme s) => s.ZoomYalit || Environment.TickCount64 - s.NavBitisTick < 2000;
+    private static bool Yerlesiyor(Sekme s) => s.ZoomYalit || Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000) - s.NavBitisTick < 2000;
 
     // Navigasyon sürerken ve bittikten sonraki 2 sn içinde oranı toparla; her 250 ms'de bir (ucuz: değer karşılaştırması)
     private void ZoomSenkron()
@@ -788,7 +805,7 @@ public partial class AnaForm
 
     // Betiğe gömülen her dış değer buradan geçer: tırnak/ters eğik çizgi kaçışı ve <,> ikame karakterleri
     // (XSS önleme: kullanıcı adı betik bağıyla (</script>) sayfaya enjekte edilemez).
-    private static string JsMetin(string? s)
+    internal static string JsMetin(string? s)
     {
         if (s is null) return "''";
         var sb = new System.Text.StringBuilder();

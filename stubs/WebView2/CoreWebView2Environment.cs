@@ -1,0 +1,140 @@
+// Microsoft.Web.WebView2 vekili: her ortam, kendi kullanıcı klasörüyle başlatılan bir başsız (headless) Debian
+// chromium'udur; iş ona Chrome DevTools Protokolü ile verilir. Program kapanınca chromium PID'iyle sonlandırılır.
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Text.Json;
+using System.Windows.Forms;
+
+namespace Microsoft.Web.WebView2.Core;
+
+public sealed class CoreWebView2Environment
+{
+    internal readonly CdpBaglanti Cdp = new();
+    // Hedef (sekme) kimliği → onu gösteren CoreWebView2
+    internal readonly ConcurrentDictionary<string, CoreWebView2> Hedefler = new();
+    // Target.createTarget ile açılan hedeflerin oturumları (auto-attach ile gelir)
+    private readonly ConcurrentDictionary<string, TaskCompletionSource<string>> eklenen = new();
+    private readonly ConcurrentDictionary<string, (CoreWebView2 Core, CoreWebView2DownloadOperation Op)> indirmeler = new();
+    private string indirmeKlasoru = "";
+
+    private CoreWebView2Environment() { }
+
+    public static async Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null, string? userDataFolder = null)
+    {
+        var o = new CoreWebView2Environment();
+        string klasor = Path.GetFullPath(userDataFolder ?? Path.Combine(Path.GetTempPath(), "webview2-vekil"));
+        Directory.CreateDirectory(klasor);
+        o.indirmeKlasoru = Path.Combine(klasor, "indirme");
+        Directory.CreateDirectory(o.indirmeKlasoru);
+        string portDosyasi = Path.Combine(klasor, "DevToolsActivePort");
+        if (File.Exists(portDosyasi)) File.Delete(portDosyasi);   // eskisi kalmışsa yanlış porta bağlanılmasın
+
+        string exe = System.Environment.GetEnvironmentVariable("WEBVIEW2_CHROMIUM") is { Length: > 0 } y ? y : "chromium";
+        var p = Process.Start(new ProcessStartInfo(exe,
+            "--headless --remote-debugging-port=0 --no-sandbox --disable-gpu --disable-quic --no-first-run " +
+            "--disable-background-networking --disable-component-update --disable-sync --user-data-dir=\"" + klasor + "\" about:blank")
+        { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
+        p.OutputDataReceived += (_, _) => { };
+        p.ErrorDataReceived += (_, _) => { };
+        p.BeginOutputReadLine(); p.BeginErrorReadLine();   // chromium'un günlüğü yutulur
+        int pid = p.Id;
+        EventHandler bitir = (_, _) => { try { Process.GetProcessById(pid).Kill(); } catch { } };
+        AppDomain.CurrentDomain.ProcessExit += bitir;
+        Application.ApplicationExit += bitir;
+
+        // DevToolsActivePort: 1. satır port, 2. satır tarayıcının ws yolu
+        string[] satir = Array.Empty<string>();
+        for (int i = 0; i < 300 && satir.Length < 2; i++)
+        {
+            if (p.HasExited) throw new InvalidOperationException("chromium başlatılamadı (" + exe + ")");
+            await Task.Delay(100);
+            try { if (File.Exists(portDosyasi)) satir = File.ReadAllLines(portDosyasi); } catch { }
+        }
+        if (satir.Length < 2) throw new TimeoutException("chromium DevTools portu açılmadı");
+        await o.Cdp.BaglanAsync(new Uri("ws://127.0.0.1:" + satir[0].Trim() + satir[1].Trim()));
+        o.Cdp.Dinleyiciler[""] = o.TarayiciOlayi;
+        await o.Cdp.GonderAsync("Target.setDiscoverTargets", new { discover = true });
+        // Yeni açılan her sekme (window.open, target=_blank dahil) ayarlanana dek bekletilir
+        await o.Cdp.GonderAsync("Target.setAutoAttach", new { autoAttach = true, waitForDebuggerOnStart = true, flatten = true });
+        await o.Cdp.GonderAsync("Browser.setDownloadBehavior", new { behavior = "allowAndName", downloadPath = o.indirmeKlasoru, eventsEnabled = true });
+        return o;
+    }
+
+    public CoreWebView2PrintSettings CreatePrintSettings() => new();
+
+    // Kendi penceresinde yeni bir sekme açar; (hedef, oturum) döner. Sekme, ayarlanıp sürdürülene dek bekler.
+    internal async Task<(string Hedef, string Oturum)> HedefAcAsync()
+    {
+        var r = await Cdp.GonderAsync("Target.createTarget", new { url = "about:blank", newWindow = true });
+        string hedef = r.GetProperty("targetId").GetString()!;
+        string oturum = await Bekleyen(hedef).Task;
+        eklenen.TryRemove(hedef, out _);
+        return (hedef, oturum);
+    }
+
+    private TaskCompletionSource<string> Bekleyen(string hedef) =>
+        eklenen.GetOrAdd(hedef, _ => new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously));
+
+    internal Task Surdur(string oturum) => Cdp.GonderAsync("Runtime.runIfWaitingForDebugger", null, oturum);
+
+    // Tarayıcı düzeyindeki olaylar (okuma iş parçacığında)
+    private void TarayiciOlayi(string metot, JsonElement p)
+    {
+        switch (metot)
+        {
+            case "Target.attachedToTarget":
+                {
+                    string oturum = p.GetProperty("sessionId").GetString()!;
+                    var bilgi = p.GetProperty("targetInfo");
+                    string hedef = bilgi.GetProperty("targetId").GetString()!;
+                    bool bekliyor = p.GetProperty("waitingForDebugger").GetBoolean();
+                    if (bilgi.GetProperty("type").GetString() != "page")
+                    {
+                        if (bekliyor) _ = Surdur(oturum);
+                        _ = Cdp.GonderAsync("Target.detachFromTarget", new { sessionId = oturum });
+                    }
+                    else if (bilgi.TryGetProperty("openerId", out var ac))
+                    {
+                        // Sayfanın açtığı pencere: açan CoreWebView2 NewWindowRequested'i sorar
+                        if (Hedefler.TryGetValue(ac.GetString()!, out var acan)) acan.Post(() => acan.PencereAcildi(hedef, oturum));
+                        else if (bekliyor) _ = Surdur(oturum);
+                    }
+                    else Bekleyen(hedef).TrySetResult(oturum);
+                    break;
+                }
+            case "Target.targetInfoChanged":
+                {
+                    var bilgi = p.GetProperty("targetInfo");
+                    if (Hedefler.TryGetValue(bilgi.GetProperty("targetId").GetString()!, out var c))
+                    {
+                        string baslik = bilgi.GetProperty("title").GetString() ?? "";
+                        c.Post(() => c.BaslikGeldi(baslik));
+                    }
+                    break;
+                }
+            case "Browser.downloadWillBegin":
+                {
+                    string cerceve = p.GetProperty("frameId").GetString()!;
+                    var c = Hedefler.TryGetValue(cerceve, out var x) ? x : Hedefler.Values.FirstOrDefault();
+                    if (c is null) break;
+                    string ad = p.GetProperty("suggestedFilename").GetString() ?? "indirilen";
+                    var op = new CoreWebView2DownloadOperation
+                    {
+                        ResultFilePath = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), "Downloads", ad)
+                    };
+                    indirmeler[p.GetProperty("guid").GetString()!] = (c, op);
+                    c.Post(() => c.IndirmeBasladi(op));
+                    break;
+                }
+            case "Browser.downloadProgress":
+                {
+                    string guid = p.GetProperty("guid").GetString()!;
+                    string durum = p.GetProperty("state").GetString()!;
+                    if (durum == "inProgress" || !indirmeler.TryRemove(guid, out var i)) break;
+                    string kaynak = Path.Combine(indirmeKlasoru, guid);
+                    i.Core.Post(() => i.Op.Bitti(durum == "completed" ? kaynak : null));
+                    break;
+                }
+        }
+    }
+}
