@@ -10,7 +10,7 @@ namespace Microsoft.Web.WebView2.Core;
 
 public sealed class CoreWebView2
 {
-    // Her belgeye sayfanın betiklerinden önce: window.chrome.webview (bağlama ile) ve tam ekran taklidi
+    // Her belgeye sayfanın betiklerinden önce: window.chrome.webview (bağlama ile), tam ekran taklidi, başlık bildirimi
     private const string Kopru = @"(function(){var w=window;if(w.chrome&&w.chrome.webview)return;
 var L=[],fe=null,b=function(o){try{w.__pnKopru(JSON.stringify(o))}catch(x){}};
 w.chrome=w.chrome||{};
@@ -23,6 +23,7 @@ var D=Document.prototype,E=Element.prototype,g=function(n,f){Object.defineProper
 g('fullscreenElement',function(){return fe});g('webkitFullscreenElement',function(){return fe});g('fullscreenEnabled',function(){return true});
 E.requestFullscreen=E.webkitRequestFullscreen=function(){tam(this);return Promise.resolve()};
 D.exitFullscreen=D.webkitExitFullscreen=function(){if(!fe)return Promise.reject(new TypeError('Belge tam ekranda değil'));tam(null);return Promise.resolve()};
+var st='';new MutationObserver(function(){var t=document.title;if(t&&t!==st){st=t;b({t:'b',v:t})}}).observe(document,{subtree:true,childList:true,characterData:true});
 })();";
 
     private readonly SynchronizationContext ctx;
@@ -126,12 +127,15 @@ D.exitFullscreen=D.webkitExitFullscreen=function(){if(!fe)return Promise.reject(
         try
         {
             if (!await PrintToPdfAsync(pdf, printSettings)) return CoreWebView2PrintStatus.OtherError;
-            return (await Calistir("lp", "-d \"" + ad + "\" \"" + pdf + "\"")).Kod == 0 ? CoreWebView2PrintStatus.Succeeded : CoreWebView2PrintStatus.OtherError;
+            // Yalnız ham veri alan kuyruk (ESC/POS) PDF'i reddederse iş ham olarak yeniden verilir
+            string arg = "-d \"" + ad + "\" \"" + pdf + "\"";
+            bool ok = (await Calistir("lp", arg)).Kod == 0 || (await Calistir("lp", "-o raw " + arg)).Kod == 0;
+            return ok ? CoreWebView2PrintStatus.Succeeded : CoreWebView2PrintStatus.OtherError;
         }
         finally { try { File.Delete(pdf); } catch { } }
     }
 
-    private static Task<(int Kod, string Cikti)> Calistir(string exe, string arg) => Task.Run(() =>
+    internal static Task<(int Kod, string Cikti)> Calistir(string exe, string arg) => Task.Run(() =>
     {
         try
         {
@@ -166,6 +170,7 @@ D.exitFullscreen=D.webkitExitFullscreen=function(){if(!fe)return Promise.reject(
         Environment.Cdp.Dinleyiciler[oturum] = Olay;
         await Gonder("Page.enable");
         await Gonder("Network.enable");
+        await Gonder("Runtime.enable");
         await Gonder("Runtime.addBinding", new { name = "__pnKopru" });
         await Gonder("Page.addScriptToEvaluateOnNewDocument", new { source = Kopru });
         foreach (var b in betikler) await Gonder("Page.addScriptToEvaluateOnNewDocument", new { source = b });
@@ -223,7 +228,9 @@ D.exitFullscreen=D.webkitExitFullscreen=function(){if(!fe)return Promise.reject(
         if (metot == "Page.screencastFrame")
         {
             _ = Gonder("Page.screencastFrameAck", new { sessionId = p.GetProperty("sessionId").GetInt32() });
-            var kare = new Bitmap(new MemoryStream(Convert.FromBase64String(p.GetProperty("data").GetString()!)));
+            // libgdiplus akıştan açılan JPEG'i çizemiyor; kopyası çizilir
+            Bitmap kare;
+            using (var resim = Image.FromStream(new MemoryStream(Convert.FromBase64String(p.GetProperty("data").GetString()!)))) kare = new Bitmap(resim);
             Post(() => kontrol.KareGeldi(kare));
         }
         else Post(() => ArayuzOlayi(metot, p));
@@ -279,7 +286,9 @@ D.exitFullscreen=D.webkitExitFullscreen=function(){if(!fe)return Promise.reject(
                 {
                     using var doc = JsonDocument.Parse(Al("payload") ?? "{}");
                     var k = doc.RootElement;
-                    if (k.GetProperty("t").GetString() == "f") TamEkran(k.GetProperty("v").GetBoolean());
+                    string t = k.GetProperty("t").GetString()!;
+                    if (t == "f") TamEkran(k.GetProperty("v").GetBoolean());
+                    else if (t == "b") BaslikGeldi(k.GetProperty("v").GetString()!);
                     else if (k.TryGetProperty("d", out var d))
                         WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(k.GetProperty("u").GetString() ?? "", d.Clone()));
                     break;

@@ -28,11 +28,15 @@ public sealed class CoreWebView2Environment
         Directory.CreateDirectory(o.indirmeKlasoru);
         string portDosyasi = Path.Combine(klasor, "DevToolsActivePort");
         if (File.Exists(portDosyasi)) File.Delete(portDosyasi);   // eskisi kalmışsa yanlış porta bağlanılmasın
+        // Çöken bir önceki çalışmanın chromium'u klasörü tutuyorsa (SingletonLock → "makine-PID") o PID sonlandırılır
+        var (_, kilit) = await CoreWebView2.Calistir("readlink", "\"" + Path.Combine(klasor, "SingletonLock") + "\"");
+        if (int.TryParse(kilit.Trim().Split('-').Last(), out int eski))
+            try { using var e = Process.GetProcessById(eski); if (e.ProcessName.Contains("chrom")) { e.Kill(); e.WaitForExit(5000); } } catch { }
 
         string exe = System.Environment.GetEnvironmentVariable("WEBVIEW2_CHROMIUM") is { Length: > 0 } y ? y : "chromium";
         var p = Process.Start(new ProcessStartInfo(exe,
             "--headless --remote-debugging-port=0 --no-sandbox --disable-gpu --disable-quic --no-first-run " +
-            "--disable-background-networking --disable-component-update --disable-sync --user-data-dir=\"" + klasor + "\" about:blank")
+            "--disable-background-networking --disable-component-update --disable-sync --disable-popup-blocking --user-data-dir=\"" + klasor + "\" about:blank")
         { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
         p.OutputDataReceived += (_, _) => { };
         p.ErrorDataReceived += (_, _) => { };

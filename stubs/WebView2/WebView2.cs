@@ -46,6 +46,7 @@ public class WebView2 : Control
 
     protected override void OnPaint(PaintEventArgs e)
     {
+        CoreWebView2?.Gorunurluk();   // çiziliyorsa görünürdür: görüntü akışı açılır
         e.Graphics.Clear(BackColor);
         if (kare is not null) e.Graphics.DrawImage(kare, new Rectangle(0, 0, kare.Width, kare.Height));
     }
@@ -122,14 +123,25 @@ public class WebView2 : Control
     {
         base.OnKeyDown(e);
         if (Tus(e) is not { } t) return;
-        TusGonder(t.Text is null ? "rawKeyDown" : "keyDown", t.Key, t.Code, (int)e.KeyCode, t.Text);
         e.Handled = true;
+        if (e.Control && !e.Alt && e.KeyCode is Keys.T or Keys.W or Keys.N)
+        {
+            // chromium bu kısayolları kendisi işler (sekme açar/kapatır); sayfaya keydown olarak betikle verilir
+            _ = CoreWebView2?.Gonder("Runtime.evaluate", new
+            {
+                expression = "(function(){var e=new KeyboardEvent('keydown',{key:'" + t.Key + "',code:'" + t.Code + "',ctrlKey:true,shiftKey:" +
+                    (e.Shift ? "true" : "false") + ",bubbles:true,cancelable:true,composed:true});Object.defineProperty(e,'keyCode',{get:function(){return " +
+                    (int)e.KeyCode + "}});Object.defineProperty(e,'which',{get:function(){return " + (int)e.KeyCode + "}});(document.activeElement||document).dispatchEvent(e)})()"
+            });
+            return;
+        }
+        TusGonder(t.Text is null ? "rawKeyDown" : "keyDown", t.Key, t.Code, (int)e.KeyCode, t.Text);
     }
 
     protected override void OnKeyUp(KeyEventArgs e)
     {
         base.OnKeyUp(e);
-        if (Tus(e) is { } t) TusGonder("keyUp", t.Key, t.Code, (int)e.KeyCode, null);
+        if (Tus(e) is { } t && !(e.Control && e.KeyCode is Keys.T or Keys.W or Keys.N)) TusGonder("keyUp", t.Key, t.Code, (int)e.KeyCode, null);
     }
 
     protected override void OnKeyPress(KeyPressEventArgs e)

@@ -37,14 +37,14 @@ internal static class Ui
     public static string Gunluk => File.Exists(GunlukYolu) ? File.ReadAllText(GunlukYolu) : "";
     public static string GunlukYolu => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PelraNor", "kasa.log");
 
-    public static T Calistir<T>(Func<Task<T>> is_, int ms = 60000)
+    public static T Sonuc<T>(Func<Task<T>> is_, int ms = 60000)
     {
         var tcs = new TaskCompletionSource<T>();
         baglam.Value.Post(async _ => { try { tcs.SetResult(await is_()); } catch (Exception ex) { tcs.SetException(ex); } }, null);
         if (!tcs.Task.Wait(ms)) throw new TimeoutException("UI işi bitmedi");
         return tcs.Task.Result;
     }
-    public static T Calistir<T>(Func<T> is_) => Calistir(() => Task.FromResult(is_()));
+    public static T Calistir<T>(Func<T> is_) => Sonuc(() => Task.FromResult(is_()));
     public static void Calistir(Action is_) => Calistir(() => { is_(); return 0; });
 
     // Koşul UI iş parçacığında sınanır
@@ -71,9 +71,10 @@ internal static class Ui
     public static string Adres(AnaForm f) => Calistir(() => Core(f).Source);
 
     // Etkin sekmede betik çalıştırır; sonuç JSON metnidir
-    public static string Betik(AnaForm f, string js) => Calistir(() => Core(f).ExecuteScriptAsync(js));
+    public static string Betik(AnaForm f, string js) => Sonuc(() => Core(f).ExecuteScriptAsync(js));
+    public static string Metin(AnaForm f, string js) => JsonSerializer.Deserialize<string>(Betik(f, js)) ?? "";
     public static JsonElement Olaylar(AnaForm f) =>
-        JsonDocument.Parse(JsonSerializer.Deserialize<string>(Betik(f, "JSON.stringify([].map.call(document.querySelectorAll('#olaylar li'),function(l){return JSON.parse(l.textContent);}))"))!).RootElement;
+        JsonDocument.Parse(Metin(f, "JSON.stringify([].map.call(document.querySelectorAll('#olaylar li'),function(l){return JSON.parse(l.textContent);}))")).RootElement;
 
     // Program açılıp kasa ekranına ve perdenin kalkmasına kadar bekler
     public static AnaForm KasaAc(string kullanici = "tek")

@@ -14,7 +14,10 @@ public class GirisTestleri
         Assert.Equal(("https://ornek.veltelor.example/", "ornek", false), (temel, gosterim, yerel));
         Assert.True(YerelSunucu.AdresCoz("https://192.168.1.5:8443/a", out temel, out gosterim, out yerel));
         Assert.Equal(("https://192.168.1.5:8443/", "192.168.1.5:8443", true), (temel, gosterim, yerel));
-        foreach (var bozuk in new[] { "", "   ", "a b/c:x", "http://", "ş$%", "host:123456" })
+        // Bulut adındaki izinsiz karakterler atılır; yerel adreste ise adres reddedilir
+        Assert.True(YerelSunucu.AdresCoz("a b/c:x", out temel, out _, out _));
+        Assert.Equal("https://ab.veltelor.example/", temel);
+        foreach (var bozuk in new[] { "", "   ", "a b:x", "http://", "ş$%", "host:123456" })
             Assert.False(YerelSunucu.AdresCoz(bozuk, out _, out _, out _), bozuk);
     }
 
@@ -24,7 +27,7 @@ public class GirisTestleri
         var (ret, acik, temel, kod) = Ui.Calistir(() =>
         {
             using var g = new GirisForm();
-            ((TextBox)Ui.Al(g, "txtAdres")!).Text = "a b/c:x";
+            ((TextBox)Ui.Al(g, "txtAdres")!).Text = "a b:x";
             Ui.Cagir(g, "GirisYap");
             var ilk = (g.DialogResult, ((Label)Ui.Al(g, "lblDurum")!).Text);
             ((TextBox)Ui.Al(g, "txtAdres")!).Text = "localhost:" + Ui.Kapi;
@@ -60,5 +63,18 @@ public class GirisTestleri
             var pid = Path.Combine(klasor, "sunucu.pid");
             if (File.Exists(pid)) try { System.Diagnostics.Process.GetProcessById(int.Parse(File.ReadAllText(pid).Trim())).Kill(); } catch { }
         }
+    }
+}
+
+// Yalnız calistir.sh'ın kurduğu ağ ad alanında çalışır: yanındaki ad alanında kendi deneme sunucusu durur.
+[Trait("Ag", "evet")]
+public class AgTestleri
+{
+    [Fact]
+    public void Ara_agdaki_sunucuyu_kimligiyle_bulur()
+    {
+        var bulunan = YerelSunucu.Ara().Result;
+        Assert.Equal(Environment.GetEnvironmentVariable("AG_SUNUCU"), Assert.Single(bulunan).Adres);
+        Assert.Equal("Ağ Sunucusu", bulunan[0].Ad);
     }
 }

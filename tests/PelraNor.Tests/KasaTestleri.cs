@@ -23,7 +23,7 @@ public class KasaTestleri
             Assert.Contains("otomatik giris sonucu = submitted", g);
             Assert.Contains("firma secimi = gonderildi", g);
             Assert.Contains("perde kalkti — kasa ekrani acildi", g);
-            Assert.Contains("Köprü hazır (firma kodu localhost:" + Ui.Kapi, Ui.Betik(f, "document.body.innerText"));
+            Assert.Contains("Köprü hazır (firma kodu localhost:" + Ui.Kapi, Ui.Metin(f, "document.body.innerText"));
         }
         finally { Kasa.Kapat(f); }
     }
@@ -93,7 +93,7 @@ public class KasaTestleri
             var pop = Ui.Calistir(() => f.OwnedForms.OfType<PopupForm>().First());
             string metin = "";
             for (int i = 0; i < 50 && !metin.Contains("Açılır pencere"); i++, Thread.Sleep(200))
-                metin = Ui.Calistir(() => pop.CoreWebView2.ExecuteScriptAsync("document.body?document.body.innerText:''"));
+                metin = Ui.Sonuc(() => pop.CoreWebView2.ExecuteScriptAsync("document.body?document.body.innerText:''"));
             Assert.Contains("Açılır pencere", metin);
             Ui.Calistir(() => pop.Close());
         }
@@ -194,10 +194,10 @@ public class KasaTestleri
             Thread.Sleep(500);
             var v = File.ReadAllBytes(Ui.YaziciDosyasi("Fis"));
             Assert.Equal(new byte[] { 0x1B, 0x40 }, v.Take(2));
-            Assert.Contains(Encoding.GetEncoding(857).GetString(v), "ÇĞİÖŞÜ çğıöşü");
+            Assert.Contains("ÇĞİÖŞÜ çğıöşü", Encoding.GetEncoding(857).GetString(v));
             Assert.Equal(0x1D, v[v.Length - 3]);
             File.Delete(Ui.YaziciDosyasi("Etiket"));
-            Ui.Calistir(() => (Task)Ui.Cagir(f, "SayfaYazdir", "Etiket", true)!);
+            Ui.Sonuc(async () => { await (Task)Ui.Cagir(f, "SayfaYazdir", "Etiket", true)!; return 0; });
             Ui.Bekle(() => File.Exists(Ui.YaziciDosyasi("Etiket")) && new FileInfo(Ui.YaziciDosyasi("Etiket")).Length > 100, "sayfa yazdırıldı");
             Assert.StartsWith("%PDF", File.ReadAllText(Ui.YaziciDosyasi("Etiket")));
         }
