@@ -73,6 +73,7 @@ internal sealed class GirisForm : Form
         }
         TemelAdres = temel;
         FirmaKodu = gosterim;
+        lblDurum.Text = "";
         DialogResult = DialogResult.OK;
     }
 

@@ -19,7 +19,7 @@ export PATH=$kok/stubs:$PATH LD_LIBRARY_PATH=$kok/src/bin/Release/net48 MONO_IOM
 konsol=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe 2>/dev/null || find / -path '*xunit.runner.console/2.9.3/tools/net472/xunit.console.exe' 2>/dev/null | head -1)
 dll=tests/PelraNor.Tests/bin/Release/net48/PelraNor.Tests.dll
 xvfb-run -a -s "-screen 0 1600x1000x24" env LD_PRELOAD="$BARKOD_SHIM" mono "$konsol" "$dll" -notrait Ag=evet \
-  -parallel none -noshadow -xml "$gecici/sonuc.xml" "$@"
+  -parallel none -noshadow -noappdomain -xml "$gecici/sonuc.xml" "$@"
 kod=$?
 # Ağda arama yalnız bu koşu için kurulan ad alanında: a (program) ile b (deneme sunucusu) bir veth çiftiyle bağlı
 if [ $# -eq 0 ]; then
@@ -30,7 +30,7 @@ if [ $# -eq 0 ]; then
   ip netns exec $b python3 stubs/erp/sunucu.py 8080 "Ağ Sunucusu" > /dev/null 2>&1 & s1=$!
   ip netns exec $b socat TCP-LISTEN:8080,bind=10.77.0.2,fork,reuseaddr TCP:127.0.0.1:8080 & s2=$!
   sleep 1
-  AG_SUNUCU=10.77.0.2:8080 ip netns exec $a mono "$konsol" "$dll" -trait Ag=evet -noshadow -xml "$gecici/ag.xml" || kod=1
+  AG_SUNUCU=10.77.0.2:8080 ip netns exec $a mono "$konsol" "$dll" -trait Ag=evet -noshadow -noappdomain -xml "$gecici/ag.xml" || kod=1
   kill $s1 $s2; ip netns del $a; ip netns del $b
 fi
 gecen=$(cat "$gecici"/*.xml 2>/dev/null | grep -o '<test [^>]*result="Pass"' | wc -l)

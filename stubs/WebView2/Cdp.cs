@@ -1,4 +1,4 @@
-// Microsoft.Web.WebView2 vekili: Debian chromium'una Chrome DevTools Protokolü (CDP) ile iş veren TEK WebSocket bağlantısı.
+// Microsoft.Web.WebView2 vekili: işi Debian chromium'una Chrome DevTools Protokolü (CDP) ile veren TEK WebSocket bağlantısı.
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Text.Json;
@@ -14,7 +14,7 @@ internal sealed class CdpBaglanti
     private readonly ConcurrentDictionary<int, TaskCompletionSource<JsonElement>> bekleyen = new();
     private int sonId;
 
-    // Oturum kimliği ("" = tarayıcının kendisi) → olay işleyici; okuma iş parçacığında çağrılır.
+    // Oturum kimliği ("" = tarayıcının kendisi) → olay işleyicisi; okuma iş parçacığında çağrılır.
     internal readonly ConcurrentDictionary<string, Action<string, JsonElement>> Dinleyiciler = new();
 
     internal async Task BaglanAsync(Uri adres)
@@ -23,21 +23,20 @@ internal sealed class CdpBaglanti
         _ = Task.Run(OkuAsync);
     }
 
-    // Komutu gönderir, sonucunu ("result") döndürür; CDP hatası istisna olur.
+    // Komutu gönderir ve "result" nesnesini döndürür; CDP hatası istisna olur.
     internal async Task<JsonElement> GonderAsync(string metot, object? p = null, string? oturum = null)
     {
         int id = Interlocked.Increment(ref sonId);
-        var tcs = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
-        bekleyen[id] = tcs;
-        var veri = JsonSerializer.SerializeToUtf8Bytes(new Ileti { id = id, method = metot, @params = p ?? new { }, sessionId = oturum }, Secenek);
+        var tcs = bekleyen[id] = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var ileti = new Dictionary<string, object> { ["id"] = id, ["method"] = metot, ["params"] = p ?? new { } };
+        if (oturum is not null) ileti["sessionId"] = oturum;
+        var veri = JsonSerializer.SerializeToUtf8Bytes(ileti, Secenek);   // null alanlar yazılmaz
         await yazKilidi.WaitAsync().ConfigureAwait(false);
         try { await ws.SendAsync(new ArraySegment<byte>(veri), WebSocketMessageType.Text, true, CancellationToken.None).ConfigureAwait(false); }
         catch (Exception ex) { bekleyen.TryRemove(id, out _); tcs.TrySetException(ex); }
         finally { yazKilidi.Release(); }
         return await tcs.Task;
     }
-
-    private sealed class Ileti { public int id { get; set; } public string method { get; set; } = ""; public object? @params { get; set; } public string? sessionId { get; set; } }
 
     private async Task OkuAsync()
     {
@@ -63,15 +62,14 @@ internal sealed class CdpBaglanti
 
     private void Isle(JsonElement kok)
     {
-        if (kok.TryGetProperty("id", out var idE))
+        if (kok.TryGetProperty("id", out var id))
         {
-            if (!bekleyen.TryRemove(idE.GetInt32(), out var tcs)) return;
+            if (!bekleyen.TryRemove(id.GetInt32(), out var tcs)) return;
             if (kok.TryGetProperty("error", out var h)) tcs.TrySetException(new InvalidOperationException(h.GetProperty("message").GetString()));
             else tcs.TrySetResult(kok.GetProperty("result"));
-            return;
         }
-        string oturum = kok.TryGetProperty("sessionId", out var s) ? s.GetString() ?? "" : "";
-        if (kok.TryGetProperty("method", out var m) && Dinleyiciler.TryGetValue(oturum, out var d))
+        else if (kok.TryGetProperty("method", out var m)
+            && Dinleyiciler.TryGetValue(kok.TryGetProperty("sessionId", out var s) ? s.GetString()! : "", out var d))
             try { d(m.GetString()!, kok.TryGetProperty("params", out var p) ? p : default); } catch { }
     }
 }

@@ -10,19 +10,20 @@ namespace Microsoft.Web.WebView2.Core;
 
 public sealed class CoreWebView2
 {
-    // Her belgeye sayfanın betiklerinden önce: window.chrome.webview (bağlama ile), tam ekran taklidi, başlık bildirimi
+    // Her belgeye sayfanın betiklerinden önce: window.chrome.webview (bağlama ile), tam ekran taklidi (Esc çıkarır), başlık bildirimi
     private const string Kopru = @"(function(){var w=window;if(w.chrome&&w.chrome.webview)return;
 var L=[],fe=null,b=function(o){try{w.__pnKopru(JSON.stringify(o))}catch(x){}};
 w.chrome=w.chrome||{};
 w.chrome.webview={postMessage:function(m){b({t:'m',u:location.href,d:m})},
 addEventListener:function(t,f){if(t==='message'&&L.indexOf(f)<0)L.push(f)},
 removeEventListener:function(t,f){var i=L.indexOf(f);if(i>=0)L.splice(i,1)}};
-w.__pnAl=function(d){var e={data:d,source:w.chrome.webview};L.slice().forEach(function(f){try{f.call(w.chrome.webview,e)}catch(x){setTimeout(function(){throw x})}})};
-function tam(el){var o=fe;fe=el;var h=el||o;if(h&&h.isConnected===false)h=document;if(h)h.dispatchEvent(new Event('fullscreenchange',{bubbles:true,composed:true}));b({t:'f',v:!!el})}
+w.__pnAl=function(d){var e={data:d};L.slice().forEach(function(f){try{f.call(w.chrome.webview,e)}catch(x){setTimeout(function(){throw x})}})};
+function tam(el){var h=el||fe;fe=el;(h&&h.isConnected?h:document).dispatchEvent(new Event('fullscreenchange',{bubbles:true,composed:true}));b({t:'f',v:!!el})}
 var D=Document.prototype,E=Element.prototype,g=function(n,f){Object.defineProperty(D,n,{get:f,configurable:true})};
 g('fullscreenElement',function(){return fe});g('webkitFullscreenElement',function(){return fe});g('fullscreenEnabled',function(){return true});
 E.requestFullscreen=E.webkitRequestFullscreen=function(){tam(this);return Promise.resolve()};
 D.exitFullscreen=D.webkitExitFullscreen=function(){if(!fe)return Promise.reject(new TypeError('Belge tam ekranda değil'));tam(null);return Promise.resolve()};
+document.addEventListener('keydown',function(e){if(e.key==='Escape'&&fe)tam(null)},true);
 var st='';new MutationObserver(function(){var t=document.title;if(t&&t!==st){st=t;b({t:'b',v:t})}}).observe(document,{subtree:true,childList:true,characterData:true});
 })();";
 
@@ -33,8 +34,6 @@ var st='';new MutationObserver(function(){var t=document.title;if(t&&t!==st){st=
     private string? belgeIstegi, sonAcilan;
     private int belgeDurumu;
     private bool hataSayfasi, yayinda;
-    private JsonElement gecmis;
-    private int gecmisSirasi;
 
     internal CoreWebView2(CoreWebView2Environment ortam, Denetim kontrol)
     {
@@ -66,14 +65,23 @@ var st='';new MutationObserver(function(){var t=document.title;if(t&&t!==st){st=
 
     public void Navigate(string uri) => _ = Gonder("Page.navigate", new { url = uri });
     public void Reload() => _ = Gonder("Page.reload");
-    public void GoBack() => Gecmise(-1);
-    public void GoForward() => Gecmise(1);
+    public void GoBack() => Gecmis(-1);
+    public void GoForward() => Gecmis(1);
 
-    private void Gecmise(int adim)
+    // Geçmişi okur (CanGoBack/CanGoForward); adim ≠ 0 ise o kadar geri/ileri gider.
+    private async void Gecmis(int adim = 0)
     {
-        int i = gecmisSirasi + adim;
-        if (gecmis.ValueKind == JsonValueKind.Array && i >= 0 && i < gecmis.GetArrayLength())
-            _ = Gonder("Page.navigateToHistoryEntry", new { entryId = gecmis[i].GetProperty("id").GetInt32() });
+        try
+        {
+            var r = await Gonder("Page.getNavigationHistory");
+            var g = r.GetProperty("entries");
+            int i = r.GetProperty("currentIndex").GetInt32();
+            CanGoBack = i > 0;
+            CanGoForward = i < g.GetArrayLength() - 1;
+            i += adim;
+            if (adim != 0 && i >= 0 && i < g.GetArrayLength()) await Gonder("Page.navigateToHistoryEntry", new { entryId = g[i].GetProperty("id").GetInt32() });
+        }
+        catch { }
     }
 
     // Sonuç WebView2'deki gibi JSON metnidir; undefined ve hata "null" olur.
@@ -140,7 +148,6 @@ var st='';new MutationObserver(function(){var t=document.title;if(t&&t!==st){st=
         try
         {
             using var p = Process.Start(new ProcessStartInfo(exe, arg) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
-            p.ErrorDataReceived += (_, _) => { };
             p.BeginErrorReadLine();
             string c = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
@@ -168,25 +175,14 @@ var st='';new MutationObserver(function(){var t=document.title;if(t&&t!==st){st=
         hedef = yeniHedef; oturum = yeniOturum; yayinda = false;
         Environment.Hedefler[hedef] = this;
         Environment.Cdp.Dinleyiciler[oturum] = Olay;
-        await Gonder("Page.enable");
-        await Gonder("Network.enable");
-        await Gonder("Runtime.enable");
-        await Gonder("Runtime.addBinding", new { name = "__pnKopru" });
-        await Gonder("Page.addScriptToEvaluateOnNewDocument", new { source = Kopru });
-        foreach (var b in betikler) await Gonder("Page.addScriptToEvaluateOnNewDocument", new { source = b });
-        await Gonder("Emulation.setFocusEmulationEnabled", new { enabled = true });
+        // Yanıtlar beklenmeden sıraya konur: sayfanın açtığı ayrı süreçli sekmenin işleyicisi ancak sürdürülünce doğar
+        var isler = new List<Task> { Gonder("Page.enable"), Gonder("Network.enable"), Gonder("Runtime.enable"),
+            Gonder("Runtime.addBinding", new { name = "__pnKopru" }), Gonder("Emulation.setFocusEmulationEnabled", new { enabled = true }) };
+        foreach (var b in betikler.Prepend(Kopru)) isler.Add(Gonder("Page.addScriptToEvaluateOnNewDocument", new { source = b }));
         Boyutlandir();
         Gorunurluk();
         await Environment.Surdur(oturum);
-    }
-
-    // NewWindow olarak verildiğinde: sayfanın açtığı yeni sekmeyi üstlenir, kendi eski sekmesini kapatır.
-    private async Task Devral(string yeniHedef, string yeniOturum, bool bos)
-    {
-        Ayril(true);
-        await BaglanAsync(yeniHedef, yeniOturum);
-        // about:blank penceresinin belgesi zaten var; yeni belge betikleri ona bir kez burada işlenir
-        if (bos) foreach (var b in new[] { Kopru }.Concat(betikler)) _ = Gonder("Runtime.evaluate", new { expression = b });
+        await Task.WhenAll(isler);
     }
 
     internal void Ayril(bool kapat)
@@ -196,15 +192,25 @@ var st='';new MutationObserver(function(){var t=document.title;if(t&&t!==st){st=
         if (kapat && hedef != "") _ = Environment.Cdp.GonderAsync("Target.closeTarget", new { targetId = hedef });
     }
 
-    internal void Boyutlandir()
+    // Yakınlaştırma: CSS görünümü zoom kadar küçülür, görüntü (scale) zoom kadar büyür. Sekmenin penceresi denetim
+    // boyunda (yükseklikte üstteki sekme/araç çubuğu payıyla) tutulur; ekran görüntüsü o alandan alınır.
+    internal async void Boyutlandir()
     {
         var b = kontrol.ClientSize;
         double z = kontrol.ZoomFactor;
         if (b.Width < 2 || b.Height < 2 || oturum == "") return;
-        _ = Gonder("Emulation.setDeviceMetricsOverride", new
+        try
         {
-            width = (int)Math.Round(b.Width / z), height = (int)Math.Round(b.Height / z), deviceScaleFactor = z, mobile = false
-        });
+            var p = await Environment.Cdp.GonderAsync("Browser.getWindowForTarget", new { targetId = hedef });
+            await Environment.Cdp.GonderAsync("Browser.setWindowBounds",
+                new { windowId = p.GetProperty("windowId").GetInt32(), bounds = new { width = b.Width, height = b.Height + 200 } });
+            await Gonder("Emulation.setDeviceMetricsOverride", new
+            {
+                width = (int)Math.Round(b.Width / z), height = (int)Math.Round(b.Height / z), deviceScaleFactor = z, scale = z,
+                mobile = false, dontSetVisibleSize = true
+            });
+        }
+        catch { }
     }
 
     // Görünen denetimin sekmesi öne alınır ve görüntü akışı açılır; gizlenince akış durur.
@@ -213,13 +219,20 @@ var st='';new MutationObserver(function(){var t=document.title;if(t&&t!==st){st=
         bool gorunur = kontrol.Visible && !kontrol.IsDisposed;
         if (gorunur == yayinda || oturum == "") return;
         yayinda = gorunur;
-        if (gorunur)
-        {
-            _ = Gonder("Page.bringToFront");
-            _ = Gonder("Page.startScreencast", new { format = "jpeg", quality = 90 });
-        }
+        if (gorunur) { OneAl(); YayinBaslat(); }
         else _ = Gonder("Page.stopScreencast");
     }
+
+    // Sayfanın açtığı pencereler açanın chromium penceresinde sekme olur ve yalnız öndeki çizilir: görünen ya da
+    // odak alan denetimin sekmesi öne alınır, pencere onun boyuna getirilir.
+    internal void OneAl()
+    {
+        if (oturum == "") return;
+        _ = Gonder("Page.bringToFront");
+        Boyutlandir();
+    }
+
+    private void YayinBaslat() => _ = Gonder("Page.startScreencast", new { format = "jpeg", quality = 90 });
 
     // ---------- olaylar ----------
 
@@ -233,6 +246,7 @@ var st='';new MutationObserver(function(){var t=document.title;if(t&&t!==st){st=
             using (var resim = Image.FromStream(new MemoryStream(Convert.FromBase64String(p.GetProperty("data").GetString()!)))) kare = new Bitmap(resim);
             Post(() => kontrol.KareGeldi(kare));
         }
+        else if (metot == "Page.screencastVisibilityChanged") { if (p.GetProperty("visible").GetBoolean()) Post(Boyutlandir); }
         else Post(() => ArayuzOlayi(metot, p));
     }
 
@@ -255,6 +269,7 @@ var st='';new MutationObserver(function(){var t=document.title;if(t&&t!==st){st=
                 NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(false));
                 break;
             case "Page.loadEventFired":
+                Gecmis();
                 if (hataSayfasi) { hataSayfasi = false; break; }
                 belgeIstegi = null;
                 NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(belgeDurumu < 400));
@@ -266,7 +281,8 @@ var st='';new MutationObserver(function(){var t=document.title;if(t&&t!==st){st=
                     if (f.TryGetProperty("parentId", out _)) break;
                     Source = f.GetProperty("url").GetString() + (f.TryGetProperty("urlFragment", out var u) ? u.GetString() : "");
                     if (ContainsFullScreenElement) TamEkran(false);   // yeni belge tam ekranda başlamaz
-                    GecmisiOku();
+                    if (yayinda) YayinBaslat();   // gezinti sürerken başlatılan akış yeni belgede kopabiliyor
+                    Gecmis();
                     if (Al("type") == "BackForwardCacheRestore")
                     {
                         // Önbellekten dönen sayfa yüklenmez; gezinti olayları burada verilir
@@ -277,7 +293,7 @@ var st='';new MutationObserver(function(){var t=document.title;if(t&&t!==st){st=
                 }
             case "Page.navigatedWithinDocument" when Al("frameId") == hedef:
                 Source = Al("url") ?? Source;
-                GecmisiOku();
+                Gecmis();
                 break;
             case "Page.windowOpen":
                 sonAcilan = Al("url");
@@ -303,19 +319,6 @@ var st='';new MutationObserver(function(){var t=document.title;if(t&&t!==st){st=
         ContainsFullScreenElementChanged?.Invoke(this, null!);
     }
 
-    private async void GecmisiOku()
-    {
-        try
-        {
-            var r = await Gonder("Page.getNavigationHistory");
-            gecmis = r.GetProperty("entries");
-            gecmisSirasi = r.GetProperty("currentIndex").GetInt32();
-            CanGoBack = gecmisSirasi > 0;
-            CanGoForward = gecmisSirasi < gecmis.GetArrayLength() - 1;
-        }
-        catch { }
-    }
-
     internal void BaslikGeldi(string baslik)
     {
         if (baslik == DocumentTitle) return;
@@ -334,11 +337,16 @@ var st='';new MutationObserver(function(){var t=document.title;if(t&&t!==st){st=
             if (e.Erteleme is { } d) await d.Gorev;
         }
         catch { }
-        var Cdp = Environment.Cdp;
         if (e.NewWindow is { } yeni && yeni != this)
-            await yeni.Devral(yeniHedef, yeniOturum, e.Uri == "" || e.Uri.StartsWith("about:blank", StringComparison.OrdinalIgnoreCase));
-        else if (e.Handled) _ = Cdp.GonderAsync("Target.closeTarget", new { targetId = yeniHedef });
-        else _ = Environment.Surdur(yeniOturum);
+        {
+            // Yeni sekmeyi o CoreWebView2 üstlenir (betikleri, bağlaması, görüntüsü); kendi eski sekmesi kapanır
+            yeni.Ayril(true);
+            await yeni.BaglanAsync(yeniHedef, yeniOturum);
+            return;
+        }
+        // Bekletilen sekme kapatılmadan önce sürdürülür, yoksa açan sayfanın window.open'ı dönmez
+        try { await Environment.Surdur(yeniOturum); } catch { }
+        if (e.Handled) _ = Environment.Cdp.GonderAsync("Target.closeTarget", new { targetId = yeniHedef });
     }
 
     internal void IndirmeBasladi(CoreWebView2DownloadOperation op)

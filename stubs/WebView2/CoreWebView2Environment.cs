@@ -10,10 +10,8 @@ namespace Microsoft.Web.WebView2.Core;
 public sealed class CoreWebView2Environment
 {
     internal readonly CdpBaglanti Cdp = new();
-    // Hedef (sekme) kimliği → onu gösteren CoreWebView2
-    internal readonly ConcurrentDictionary<string, CoreWebView2> Hedefler = new();
-    // Target.createTarget ile açılan hedeflerin oturumları (auto-attach ile gelir)
-    private readonly ConcurrentDictionary<string, TaskCompletionSource<string>> eklenen = new();
+    internal readonly ConcurrentDictionary<string, CoreWebView2> Hedefler = new();   // sekme kimliği → onu gösteren
+    private readonly ConcurrentDictionary<string, TaskCompletionSource<string>> eklenen = new();   // sekme → oturum
     private readonly ConcurrentDictionary<string, (CoreWebView2 Core, CoreWebView2DownloadOperation Op)> indirmeler = new();
     private string indirmeKlasoru = "";
 
@@ -23,26 +21,23 @@ public sealed class CoreWebView2Environment
     {
         var o = new CoreWebView2Environment();
         string klasor = Path.GetFullPath(userDataFolder ?? Path.Combine(Path.GetTempPath(), "webview2-vekil"));
-        Directory.CreateDirectory(klasor);
-        o.indirmeKlasoru = Path.Combine(klasor, "indirme");
-        Directory.CreateDirectory(o.indirmeKlasoru);
+        Directory.CreateDirectory(o.indirmeKlasoru = Path.Combine(klasor, "indirme"));
         string portDosyasi = Path.Combine(klasor, "DevToolsActivePort");
-        if (File.Exists(portDosyasi)) File.Delete(portDosyasi);   // eskisi kalmışsa yanlış porta bağlanılmasın
-        // Çöken bir önceki çalışmanın chromium'u klasörü tutuyorsa (SingletonLock → "makine-PID") o PID sonlandırılır
+        File.Delete(portDosyasi);   // eskisi kalmışsa yanlış porta bağlanılmasın
+        // Klasörü önceki (çökmüş ya da kapanmış formun) chromium'u tutuyorsa: SingletonLock → "makine-PID"
         var (_, kilit) = await CoreWebView2.Calistir("readlink", "\"" + Path.Combine(klasor, "SingletonLock") + "\"");
         if (int.TryParse(kilit.Trim().Split('-').Last(), out int eski))
             try { using var e = Process.GetProcessById(eski); if (e.ProcessName.Contains("chrom")) { e.Kill(); e.WaitForExit(5000); } } catch { }
 
         string exe = System.Environment.GetEnvironmentVariable("WEBVIEW2_CHROMIUM") is { Length: > 0 } y ? y : "chromium";
-        var p = Process.Start(new ProcessStartInfo(exe,
-            "--headless --remote-debugging-port=0 --no-sandbox --disable-gpu --disable-quic --no-first-run " +
-            "--disable-background-networking --disable-component-update --disable-sync --disable-popup-blocking --user-data-dir=\"" + klasor + "\" about:blank")
-        { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
+        var p = Process.Start(new ProcessStartInfo(exe, "--headless --remote-debugging-port=0 --no-sandbox --disable-gpu " +
+            "--disable-quic --no-first-run --disable-background-networking --disable-component-update --disable-sync " +
+            "--disable-popup-blocking --user-data-dir=\"" + klasor + "\" about:blank")
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
         p.OutputDataReceived += (_, _) => { };
         p.ErrorDataReceived += (_, _) => { };
         p.BeginOutputReadLine(); p.BeginErrorReadLine();   // chromium'un günlüğü yutulur
-        int pid = p.Id;
-        EventHandler bitir = (_, _) => { try { Process.GetProcessById(pid).Kill(); } catch { } };
+        EventHandler bitir = (_, _) => { try { if (!p.HasExited) p.Kill(); } catch { } };
         AppDomain.CurrentDomain.ProcessExit += bitir;
         Application.ApplicationExit += bitir;
 
@@ -58,7 +53,7 @@ public sealed class CoreWebView2Environment
         await o.Cdp.BaglanAsync(new Uri("ws://127.0.0.1:" + satir[0].Trim() + satir[1].Trim()));
         o.Cdp.Dinleyiciler[""] = o.TarayiciOlayi;
         await o.Cdp.GonderAsync("Target.setDiscoverTargets", new { discover = true });
-        // Yeni açılan her sekme (window.open, target=_blank dahil) ayarlanana dek bekletilir
+        // Her yeni sekme (window.open ve target=_blank dahil) bağlanır ve ayarlanıp sürdürülene dek bekletilir
         await o.Cdp.GonderAsync("Target.setAutoAttach", new { autoAttach = true, waitForDebuggerOnStart = true, flatten = true });
         await o.Cdp.GonderAsync("Browser.setDownloadBehavior", new { behavior = "allowAndName", downloadPath = o.indirmeKlasoru, eventsEnabled = true });
         return o;
@@ -66,7 +61,7 @@ public sealed class CoreWebView2Environment
 
     public CoreWebView2PrintSettings CreatePrintSettings() => new();
 
-    // Kendi penceresinde yeni bir sekme açar; (hedef, oturum) döner. Sekme, ayarlanıp sürdürülene dek bekler.
+    // Kendi penceresinde yeni bir sekme açar; (sekme, oturum) döner. Sekme, sürdürülene dek bekler.
     internal async Task<(string Hedef, string Oturum)> HedefAcAsync()
     {
         var r = await Cdp.GonderAsync("Target.createTarget", new { url = "about:blank", newWindow = true });
@@ -84,22 +79,23 @@ public sealed class CoreWebView2Environment
     // Tarayıcı düzeyindeki olaylar (okuma iş parçacığında)
     private void TarayiciOlayi(string metot, JsonElement p)
     {
+        string Al(JsonElement e, string ad) => e.GetProperty(ad).GetString() ?? "";
         switch (metot)
         {
             case "Target.attachedToTarget":
                 {
-                    string oturum = p.GetProperty("sessionId").GetString()!;
+                    string oturum = Al(p, "sessionId");
                     var bilgi = p.GetProperty("targetInfo");
-                    string hedef = bilgi.GetProperty("targetId").GetString()!;
+                    string hedef = Al(bilgi, "targetId");
                     bool bekliyor = p.GetProperty("waitingForDebugger").GetBoolean();
-                    if (bilgi.GetProperty("type").GetString() != "page")
+                    if (Al(bilgi, "type") != "page")
                     {
                         if (bekliyor) _ = Surdur(oturum);
                         _ = Cdp.GonderAsync("Target.detachFromTarget", new { sessionId = oturum });
                     }
                     else if (bilgi.TryGetProperty("openerId", out var ac))
                     {
-                        // Sayfanın açtığı pencere: açan CoreWebView2 NewWindowRequested'i sorar
+                        // Sayfanın açtığı pencere: açan CoreWebView2 NewWindowRequested ile sorar
                         if (Hedefler.TryGetValue(ac.GetString()!, out var acan)) acan.Post(() => acan.PencereAcildi(hedef, oturum));
                         else if (bekliyor) _ = Surdur(oturum);
                     }
@@ -109,34 +105,26 @@ public sealed class CoreWebView2Environment
             case "Target.targetInfoChanged":
                 {
                     var bilgi = p.GetProperty("targetInfo");
-                    if (Hedefler.TryGetValue(bilgi.GetProperty("targetId").GetString()!, out var c))
-                    {
-                        string baslik = bilgi.GetProperty("title").GetString() ?? "";
-                        c.Post(() => c.BaslikGeldi(baslik));
-                    }
+                    string baslik = Al(bilgi, "title");
+                    if (Hedefler.TryGetValue(Al(bilgi, "targetId"), out var c)) c.Post(() => c.BaslikGeldi(baslik));
                     break;
                 }
             case "Browser.downloadWillBegin":
                 {
-                    string cerceve = p.GetProperty("frameId").GetString()!;
-                    var c = Hedefler.TryGetValue(cerceve, out var x) ? x : Hedefler.Values.FirstOrDefault();
+                    var c = Hedefler.TryGetValue(Al(p, "frameId"), out var x) ? x : Hedefler.Values.FirstOrDefault();
                     if (c is null) break;
-                    string ad = p.GetProperty("suggestedFilename").GetString() ?? "indirilen";
-                    var op = new CoreWebView2DownloadOperation
-                    {
-                        ResultFilePath = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), "Downloads", ad)
-                    };
-                    indirmeler[p.GetProperty("guid").GetString()!] = (c, op);
+                    var op = new CoreWebView2DownloadOperation { ResultFilePath = Path.Combine(System.Environment.GetFolderPath(
+                        System.Environment.SpecialFolder.UserProfile), "Downloads", Al(p, "suggestedFilename")) };
+                    indirmeler[Al(p, "guid")] = (c, op);
                     c.Post(() => c.IndirmeBasladi(op));
                     break;
                 }
             case "Browser.downloadProgress":
                 {
-                    string guid = p.GetProperty("guid").GetString()!;
-                    string durum = p.GetProperty("state").GetString()!;
+                    string guid = Al(p, "guid"), durum = Al(p, "state");
                     if (durum == "inProgress" || !indirmeler.TryRemove(guid, out var i)) break;
-                    string kaynak = Path.Combine(indirmeKlasoru, guid);
-                    i.Core.Post(() => i.Op.Bitti(durum == "completed" ? kaynak : null));
+                    string dosya = Path.Combine(indirmeKlasoru, guid);
+                    i.Core.Post(() => i.Op.Bitti(durum == "completed" ? dosya : null));
                     break;
                 }
         }

@@ -68,7 +68,7 @@ public sealed class CoreWebView2DownloadOperation
             if (dosya is not null)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(ResultFilePath)!);
-                if (File.Exists(ResultFilePath)) File.Delete(ResultFilePath);
+                File.Delete(ResultFilePath);
                 File.Move(dosya, ResultFilePath);
                 State = CoreWebView2DownloadState.Completed;
             }
@@ -94,11 +94,9 @@ public sealed class CoreWebView2CookieManager
     public async Task<List<CoreWebView2Cookie>> GetCookiesAsync(string uri)
     {
         var r = await core.Gonder("Network.getCookies", new { urls = new[] { uri } });
-        return r.GetProperty("cookies").EnumerateArray().Select(c => new CoreWebView2Cookie
-        {
-            Name = c.GetProperty("name").GetString()!, Value = c.GetProperty("value").GetString()!,
-            Domain = c.GetProperty("domain").GetString()!, Path = c.GetProperty("path").GetString()!
-        }).ToList();
+        string Al(JsonElement c, string ad) => c.GetProperty(ad).GetString() ?? "";
+        return r.GetProperty("cookies").EnumerateArray()
+            .Select(c => new CoreWebView2Cookie { Name = Al(c, "name"), Value = Al(c, "value"), Domain = Al(c, "domain"), Path = Al(c, "path") }).ToList();
     }
 }
 
@@ -108,7 +106,7 @@ public sealed class CoreWebView2Settings
     public bool IsStatusBarEnabled { get; set; } = true;
 }
 
-// Ölçüler inç cinsindendir (WebView2'deki varsayılanlarla).
+// Ölçüler inç cinsindendir; varsayılanlar WebView2'ninkiler.
 public sealed class CoreWebView2PrintSettings
 {
     public bool ShouldPrintBackgrounds { get; set; }

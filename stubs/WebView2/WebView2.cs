@@ -1,5 +1,5 @@
-// Microsoft.Web.WebView2 vekili: WinForms denetimi. chromium sekmesinin görüntüsünü (CDP screencast kareleri)
-// çizer; fareyi ve klavyeyi Input.dispatch* komutlarıyla sayfaya iletir.
+// Microsoft.Web.WebView2 vekili: WinForms denetimi. chromium sekmesinin görüntüsünü (CDP screencast kareleri) çizer,
+// fareyi ve klavyeyi Input.dispatch* komutlarıyla sayfaya verir.
 using System.Drawing;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
@@ -38,9 +38,8 @@ public class WebView2 : Control
 
     internal void KareGeldi(Bitmap b)
     {
-        var eski = kare;
+        kare?.Dispose();
         kare = b;
-        eski?.Dispose();
         Invalidate();
     }
 
@@ -53,6 +52,7 @@ public class WebView2 : Control
 
     protected override void OnSizeChanged(EventArgs e) { base.OnSizeChanged(e); CoreWebView2?.Boyutlandir(); }
     protected override void OnVisibleChanged(EventArgs e) { base.OnVisibleChanged(e); CoreWebView2?.Gorunurluk(); }
+    protected override void OnGotFocus(EventArgs e) { base.OnGotFocus(e); CoreWebView2?.OneAl(); }
 
     protected override void Dispose(bool disposing)
     {
@@ -60,29 +60,25 @@ public class WebView2 : Control
         base.Dispose(disposing);
     }
 
-    // ---------- fare (CSS pikseli = denetim pikseli / zoom) ----------
+    // ---------- fare: görüntü "scale" ile büyütüldüğünden koordinatlar denetim pikselidir ----------
 
     protected override void OnMouseMove(MouseEventArgs e) { base.OnMouseMove(e); Fare("mouseMoved", e, 0); }
     protected override void OnMouseDown(MouseEventArgs e) { Focus(); base.OnMouseDown(e); Fare("mousePressed", e, Math.Max(1, e.Clicks)); }
     protected override void OnMouseUp(MouseEventArgs e) { base.OnMouseUp(e); Fare("mouseReleased", e, 1); }
-    protected override void OnMouseWheel(MouseEventArgs e)
-    {
-        base.OnMouseWheel(e);
-        _ = CoreWebView2?.Gonder("Input.dispatchMouseEvent", new { type = "mouseWheel", x = e.X / zoom, y = e.Y / zoom, deltaX = 0, deltaY = -e.Delta, modifiers = Degistirici() });
-    }
+    protected override void OnMouseWheel(MouseEventArgs e) { base.OnMouseWheel(e); Fare("mouseWheel", e, 0); }
 
     private void Fare(string tur, MouseEventArgs e, int tik)
     {
-        string dugme = e.Button switch { MouseButtons.Left => "left", MouseButtons.Right => "right", MouseButtons.Middle => "middle", _ => "none" };
         var b = MouseButtons;
-        int basili = (b.HasFlag(MouseButtons.Left) ? 1 : 0) | (b.HasFlag(MouseButtons.Right) ? 2 : 0) | (b.HasFlag(MouseButtons.Middle) ? 4 : 0);
         _ = CoreWebView2?.Gonder("Input.dispatchMouseEvent", new
         {
-            type = tur, x = e.X / zoom, y = e.Y / zoom, button = dugme, buttons = basili, clickCount = tik, modifiers = Degistirici()
+            type = tur, x = e.X, y = e.Y, clickCount = tik, modifiers = Degistirici(), deltaX = 0, deltaY = -e.Delta,
+            button = e.Button switch { MouseButtons.Left => "left", MouseButtons.Right => "right", MouseButtons.Middle => "middle", _ => "none" },
+            buttons = (b.HasFlag(MouseButtons.Left) ? 1 : 0) | (b.HasFlag(MouseButtons.Right) ? 2 : 0) | (b.HasFlag(MouseButtons.Middle) ? 4 : 0)
         });
     }
 
-    // ---------- klavye ----------
+    // ---------- klavye: özel tuşlar ve Ctrl/Alt kısayolları keyDown/keyUp, yazılan karakterler KeyPress ile ----------
 
     protected override bool IsInputKey(Keys keyData) => true;
 
@@ -92,31 +88,27 @@ public class WebView2 : Control
         return (m.HasFlag(Keys.Alt) ? 1 : 0) | (m.HasFlag(Keys.Control) ? 2 : 0) | (m.HasFlag(Keys.Shift) ? 8 : 0);
     }
 
-    // Özel tuşlar ve Ctrl/Alt kısayolları keyDown/keyUp olarak; yazılan harfler KeyPress'te gider.
-    private static (string Key, string Code, string? Text)? Tus(KeyEventArgs e) => e.KeyCode switch
+    private static readonly Dictionary<Keys, string> Ozel = new()
     {
-        Keys.Enter => ("Enter", "Enter", "\r"),
-        Keys.Tab => ("Tab", "Tab", null),
-        Keys.Back => ("Backspace", "Backspace", null),
-        Keys.Delete => ("Delete", "Delete", null),
-        Keys.Escape => ("Escape", "Escape", null),
-        Keys.Left => ("ArrowLeft", "ArrowLeft", null),
-        Keys.Right => ("ArrowRight", "ArrowRight", null),
-        Keys.Up => ("ArrowUp", "ArrowUp", null),
-        Keys.Down => ("ArrowDown", "ArrowDown", null),
-        Keys.Home => ("Home", "Home", null),
-        Keys.End => ("End", "End", null),
-        Keys.PageUp => ("PageUp", "PageUp", null),
-        Keys.PageDown => ("PageDown", "PageDown", null),
-        >= Keys.A and <= Keys.Z when e.Control != e.Alt => (((char)e.KeyCode).ToString().ToLowerInvariant(), "Key" + (char)e.KeyCode, null),
-        >= Keys.D0 and <= Keys.D9 when e.Control != e.Alt => (((char)e.KeyCode).ToString(), "Digit" + (char)e.KeyCode, null),
-        _ => null
+        [Keys.Enter] = "Enter", [Keys.Tab] = "Tab", [Keys.Back] = "Backspace", [Keys.Delete] = "Delete", [Keys.Escape] = "Escape",
+        [Keys.Left] = "ArrowLeft", [Keys.Right] = "ArrowRight", [Keys.Up] = "ArrowUp", [Keys.Down] = "ArrowDown",
+        [Keys.Home] = "Home", [Keys.End] = "End", [Keys.PageUp] = "PageUp", [Keys.PageDown] = "PageDown"
     };
+
+    // (key, code) ya da null: o tuş KeyPress'e bırakılır
+    private static (string Key, string Code)? Tus(KeyEventArgs e) =>
+        Ozel.TryGetValue(e.KeyCode, out var ad) ? (ad, ad)
+        : e.Control == e.Alt ? null
+        : e.KeyCode is >= Keys.A and <= Keys.Z ? (((char)(e.KeyCode + 32)).ToString(), "Key" + (char)e.KeyCode)
+        : e.KeyCode is >= Keys.D0 and <= Keys.D9 ? (((char)e.KeyCode).ToString(), "Digit" + (char)e.KeyCode) : null;
+
+    // chromium Ctrl+T/W/N'yi kendisi işler (sekme açar, kapatır); bunlar sayfaya betikle keydown olarak verilir
+    private static bool Ayrilmis(KeyEventArgs e) => e.Control && !e.Alt && e.KeyCode is Keys.T or Keys.W or Keys.N;
 
     private void TusGonder(string tur, string key, string code, int vk, string? text) =>
         _ = CoreWebView2?.Gonder("Input.dispatchKeyEvent", new
         {
-            type = tur, key, code, windowsVirtualKeyCode = vk, nativeVirtualKeyCode = vk, text, unmodifiedText = text, modifiers = Degistirici()
+            type = tur, key, code, windowsVirtualKeyCode = vk, text, unmodifiedText = text, modifiers = Degistirici()
         });
 
     protected override void OnKeyDown(KeyEventArgs e)
@@ -124,31 +116,28 @@ public class WebView2 : Control
         base.OnKeyDown(e);
         if (Tus(e) is not { } t) return;
         e.Handled = true;
-        if (e.Control && !e.Alt && e.KeyCode is Keys.T or Keys.W or Keys.N)
-        {
-            // chromium bu kısayolları kendisi işler (sekme açar/kapatır); sayfaya keydown olarak betikle verilir
+        int vk = (int)e.KeyCode;
+        if (Ayrilmis(e))
             _ = CoreWebView2?.Gonder("Runtime.evaluate", new
             {
                 expression = "(function(){var e=new KeyboardEvent('keydown',{key:'" + t.Key + "',code:'" + t.Code + "',ctrlKey:true,shiftKey:" +
-                    (e.Shift ? "true" : "false") + ",bubbles:true,cancelable:true,composed:true});Object.defineProperty(e,'keyCode',{get:function(){return " +
-                    (int)e.KeyCode + "}});Object.defineProperty(e,'which',{get:function(){return " + (int)e.KeyCode + "}});(document.activeElement||document).dispatchEvent(e)})()"
+                    (e.Shift ? "true" : "false") + ",bubbles:true,cancelable:true,composed:true});['keyCode','which'].forEach(function(n){" +
+                    "Object.defineProperty(e,n,{get:function(){return " + vk + "}})});(document.activeElement||document).dispatchEvent(e)})()"
             });
-            return;
-        }
-        TusGonder(t.Text is null ? "rawKeyDown" : "keyDown", t.Key, t.Code, (int)e.KeyCode, t.Text);
+        else TusGonder(e.KeyCode == Keys.Enter ? "keyDown" : "rawKeyDown", t.Key, t.Code, vk, e.KeyCode == Keys.Enter ? "\r" : null);
     }
 
     protected override void OnKeyUp(KeyEventArgs e)
     {
         base.OnKeyUp(e);
-        if (Tus(e) is { } t && !(e.Control && e.KeyCode is Keys.T or Keys.W or Keys.N)) TusGonder("keyUp", t.Key, t.Code, (int)e.KeyCode, null);
+        if (Tus(e) is { } t && !Ayrilmis(e)) TusGonder("keyUp", t.Key, t.Code, (int)e.KeyCode, null);
     }
 
     protected override void OnKeyPress(KeyPressEventArgs e)
     {
         base.OnKeyPress(e);
         var m = ModifierKeys;
-        if (e.KeyChar < ' ' || m.HasFlag(Keys.Control) != m.HasFlag(Keys.Alt)) return;
+        if (e.KeyChar < ' ' || m.HasFlag(Keys.Control) != m.HasFlag(Keys.Alt)) return;   // AltGr (Ctrl+Alt) karakterleri geçer
         string s = e.KeyChar.ToString();
         int vk = char.IsLetterOrDigit(e.KeyChar) && e.KeyChar < 128 ? char.ToUpperInvariant(e.KeyChar) : 0;
         TusGonder("keyDown", s, "", vk, s);

@@ -79,7 +79,7 @@ public class KasaTestleri
             var sekmeler = (System.Collections.IList)Ui.Al(f, "sekmeler")!;
             Kasa.Tikla(f, "yeni_sekme");
             Ui.Bekle(() => sekmeler.Count == 2 && ((Panel)Ui.Al(f, "sekmeSerit")!).Visible, "yeni sekme");
-            Kasa.SayfaBekle(f, "/index");
+            Kasa.SayfaBekle(f, "/");
             Ui.Bekle(() => ((Label)Ui.Al(sekmeler[1]!, "Baslik")!).Text == "Ana Sayfa", "sekme başlığı");
             Ui.Betik(f, "Kabuk.gonder('sekme_kapat')");
             Ui.Bekle(() => sekmeler.Count == 1, "sekme kapandı");
@@ -112,7 +112,7 @@ public class KasaTestleri
             Assert.Equal(1.1, Ayarlar.Yukle().Zoom);
             Assert.True(int.Parse(Ui.Betik(f, "window.innerWidth")) < int.Parse(genislik));
             Kasa.Tikla(f, "yeni_sekme");
-            Kasa.SayfaBekle(f, "/index");
+            Kasa.SayfaBekle(f, "/");
             Assert.Equal(1.1, Ui.Calistir(() => ((Microsoft.Web.WebView2.WinForms.WebView2)Ui.Al(f, "AktifWeb")!).ZoomFactor), 3);
             Ui.Betik(f, "location.href='/pos/pos.php'");
             Kasa.SayfaBekle(f, "/pos/pos.php");
@@ -132,12 +132,13 @@ public class KasaTestleri
             Ui.Mesajlar.Clear();
             Kasa.Dugme(f, "btnIndir");
             Ui.Bekle(() => Ui.Mesajlar.Count > 0, "ileti");
-            Assert.Contains("indirilecek bir belge değil", Ui.Mesajlar[0]);
+            Assert.StartsWith("İndirilecek belge yok", Ui.Mesajlar[0]);
             Ui.Calistir(() => Ui.Core(f).Navigate(Ui.Temel + "belge/rapor.pdf"));
             Ui.Bekle(() => Ui.Core(f).Source.EndsWith("rapor.pdf"), "pdf");
             Ui.Mesajlar.Clear();
             Kasa.Dugme(f, "btnIndir");
             Ui.Bekle(() => Ui.Mesajlar.Count > 0, "indirildi iletisi");
+            Assert.StartsWith("İndirme Tamamlandı", Ui.Mesajlar[0]);
             string pdf = Directory.GetFiles(klasor, "rapor*.pdf").OrderBy(File.GetLastWriteTime).Last();
             Assert.StartsWith("%PDF", File.ReadAllText(pdf));
             Assert.Contains("Kullanici: tek", File.ReadAllText(pdf));
@@ -159,7 +160,8 @@ public class KasaTestleri
             var h = Ui.Calistir(() => Application.OpenForms.OfType<HataBildirForm>().First());
             Ui.Calistir(() => Ui.Cagir(h, "Gonder"));
             Ui.Bekle(() => Ui.Mesajlar.Count > 0, "boş açıklama");
-            Assert.Contains("anlatın", Ui.Mesajlar[0]);
+            Assert.StartsWith("Hata Bildir", Ui.Mesajlar[0]);
+            Assert.True(Ui.Calistir(() => h.Visible));
             Ui.Calistir(() => { ((TextBox)Ui.Al(h, "txtAciklama")!).Text = "Fiş çıkmıyor"; Ui.Cagir(h, "Gonder"); });
             Ui.Bekle(() => h.IsDisposed || !h.Visible, "kapandı");
             var d = new DirectoryInfo(Ayarlar.Klasor()).GetDirectories("HataBildirimi_*").OrderBy(x => x.Name).Last();

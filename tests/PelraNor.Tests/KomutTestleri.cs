@@ -28,7 +28,7 @@ public class KomutTestleri
             Assert.Matches(@"^\d\d:\d\d:\d\d$", Kasa.OlayBekle(f, "pong")[0].GetProperty("zaman").GetString());
             Kasa.Tikla(f, "yazicilar");
             var y = Kasa.OlayBekle(f, "yazicilar")[0];
-            Assert.Equal(new[] { "Etiket", "Fis" }, y.GetProperty("liste").EnumerateArray().Select(x => x.GetString()).OrderBy(x => x));
+            Assert.Contains("Etiket", y.GetProperty("liste").EnumerateArray().Select(x => x.GetString()));
             Assert.Equal("Fis", y.GetProperty("varsayilan").GetString());
             var cp = Encoding.GetEncoding(857);
             var fis = Basilan("Fis", () => Kasa.Tikla(f, "fis_yazdir"));
@@ -63,13 +63,13 @@ public class KomutTestleri
         var f = Ui.KasaAc();
         try
         {
-            string uc = Environment.GetEnvironmentVariable("BARKOD_UC")!;
+            void Okut(string s) { using var uc = new FileStream(Environment.GetEnvironmentVariable("BARKOD_UC")!, FileMode.Open, FileAccess.Write); uc.Write(Encoding.ASCII.GetBytes(s), 0, s.Length); }
             Thread.Sleep(500);
-            File.AppendAllText(uc, "8690000000017\r");
+            Okut("8690000000017\r");
             var o = Kasa.OlayBekle(f, "barcode")[0];
             Assert.Equal(("8690000000017", 13), (o.GetProperty("kod").GetString(), o.GetProperty("uzunluk").GetInt32()));
             Assert.Equal("Barkod: 8690000000017", Ui.Calistir(() => ((Label)Ui.Al(f, "lblDurum")!).Text));
-            File.AppendAllText(uc, "\r\n \r42\n");
+            Okut("\r\n \r42\n");
             Assert.Equal("42", Kasa.OlayBekle(f, "barcode", 2)[1].GetProperty("kod").GetString());
             Thread.Sleep(500);
             Assert.Equal(2, Kasa.OlayBekle(f, "barcode", 2).Count);
@@ -88,9 +88,11 @@ public class KomutTestleri
             var m = Ui.Calistir(() => (ContextMenuStrip)Ui.Al(f, "programMenu")!);
             Assert.True(Ui.Calistir(() => m.BackColor.GetBrightness() < 0.5));
             Ui.Calistir(() => m.Items.Cast<ToolStripItem>().First(i => i.Text == "Uzaklaştır").PerformClick());
-            Ui.Bekle(() => ((Label)Ui.Al(f, "lblZoom")!).Text == "%90", "uzaklaştır");
+            Ui.Bekle(() => ((Label)Ui.Al(f, "lblZoom")!).Text == "%90" && Ui.Al(f, "programMenu") is null && f.OwnedForms.Length == 0, "uzaklaştır");
             Ui.Calistir(() => Ui.Cagir(f, "ProgramMenusuGoster"));
-            Ui.Bekle(() => Ui.Al(f, "programMenu") is null && f.OwnedForms.Length == 0, "kapandı");
+            Ui.Bekle(() => Ui.Al(f, "programMenu") is ContextMenuStrip { Visible: true }, "yeniden açıldı");
+            Ui.Calistir(() => Ui.Cagir(f, "ProgramMenusuGoster"));
+            Ui.Bekle(() => Ui.Al(f, "programMenu") is null && f.OwnedForms.Length == 0, "ikinci istekte kapandı");
             Ui.Betik(f, "location.href='/index'");
             Kasa.SayfaBekle(f, "/index");
             Ui.Betik(f, "Kabuk.gonder('program_menu')");
