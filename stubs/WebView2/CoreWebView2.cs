@@ -185,11 +185,12 @@ var st='';new MutationObserver(function(){var t=document.title;if(t&&t!==st){st=
         await Task.WhenAll(isler);
     }
 
-    internal void Ayril(bool kapat)
+    // Sekmeyi bırakır ve kapatır (Dispose, ya da başka bir sekmeyi üstlenirken)
+    internal void Ayril()
     {
         Environment.Cdp.Dinleyiciler.TryRemove(oturum, out _);
         Environment.Hedefler.TryRemove(hedef, out _);
-        if (kapat && hedef != "") _ = Environment.Cdp.GonderAsync("Target.closeTarget", new { targetId = hedef });
+        if (hedef != "") _ = Environment.Cdp.GonderAsync("Target.closeTarget", new { targetId = hedef });
     }
 
     // Yakınlaştırma: CSS görünümü zoom kadar küçülür, görüntü (scale) zoom kadar büyür. Sekmenin penceresi denetim
@@ -340,8 +341,8 @@ var st='';new MutationObserver(function(){var t=document.title;if(t&&t!==st){st=
         if (e.NewWindow is { } yeni && yeni != this)
         {
             // Yeni sekmeyi o CoreWebView2 üstlenir (betikleri, bağlaması, görüntüsü); kendi eski sekmesi kapanır
-            yeni.Ayril(true);
-            await yeni.BaglanAsync(yeniHedef, yeniOturum);
+            yeni.Ayril();
+            try { await yeni.BaglanAsync(yeniHedef, yeniOturum); } catch { }
             return;
         }
         // Bekletilen sekme kapatılmadan önce sürdürülür, yoksa açan sayfanın window.open'ı dönmez

@@ -56,7 +56,7 @@ public class WebView2 : Control
 
     protected override void Dispose(bool disposing)
     {
-        if (disposing) { CoreWebView2?.Ayril(true); kare?.Dispose(); kare = null; }
+        if (disposing) { CoreWebView2?.Ayril(); kare?.Dispose(); kare = null; }
         base.Dispose(disposing);
     }
 

@@ -80,7 +80,8 @@ internal static class Ui
     public static AnaForm KasaAc(string kullanici = "tek")
     {
         var f = Calistir(() => { var a = new AnaForm(Temel, "localhost:" + Kapi, kullanici, "1234"); a.Show(); return a; });
-        Bekle(() => Al(f, "kasaPerde") is null && (Core(f)?.Source ?? "").EndsWith("pos/pos.php"), "kasa ekranı");
+        try { Bekle(() => Al(f, "kasaPerde") is null && (Core(f)?.Source ?? "").EndsWith("pos/pos.php"), "kasa ekranı"); }
+        catch { Kasa.Kapat(f); throw; }
         return f;
     }
 }

@@ -34,8 +34,8 @@ public class KasaTestleri
         var f = Ac("tek", "yanlis");
         try
         {
-            Ui.Bekle(() => Ui.Al(f, "kasaPerde") is null, "perde");
-            Assert.Equal(3, Ui.Calistir(() => (int)Ui.Al(f, "otoGirisSayaci")!));
+            Ui.Bekle(() => (int)Ui.Al(f, "otoGirisSayaci")! == 3 && Ui.Gunluk.Contains("denemeden sonra hala acik"), "üç deneme");
+            Assert.Null(Ui.Calistir(() => Ui.Al(f, "kasaPerde")));
             Assert.Equal("true", Ui.Betik(f, "!!document.getElementById('loginForm')"));
         }
         finally { Kasa.Kapat(f); }
@@ -43,9 +43,9 @@ public class KasaTestleri
         f = Ac("cok", "1234");
         try
         {
-            Ui.Bekle(() => Ui.Al(f, "kasaPerde") is null, "perde");
+            Ui.Bekle(() => Ui.Gunluk.Substring(bas).Contains("perde kalkti — firma secimi: coklu-firma:3"), "firma seçimi");
+            Assert.Null(Ui.Calistir(() => Ui.Al(f, "kasaPerde")));
             Assert.Equal("true", Ui.Betik(f, "!!document.getElementById('firmaSecForm')"));
-            Assert.Contains("perde kalkti — firma secimi: coklu-firma:", Ui.Gunluk.Substring(bas));
         }
         finally { Kasa.Kapat(f); }
     }

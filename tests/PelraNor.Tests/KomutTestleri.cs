@@ -40,7 +40,7 @@ public class KomutTestleri
             Assert.Equal(cp.GetBytes("Satır 1\nSatır 2\n"), Basilan("Fis", () => Kasa.Tikla(f, "ham_yazdir")));
             Assert.Equal(Encoding.ASCII.GetBytes("\u001b@Base64 deneme\n\n\n\u001dV\0"), Basilan("Fis", () => Kasa.Tikla(f, "ham_yazdir64")));
             Ui.Betik(f, "Kabuk.gonder('fis_yazdir',{yazici:'Olmayan',satirlar:['x']})");
-            var sonuc = Kasa.OlayBekle(f, "yazdirma_sonuc", 7).Last();
+            var sonuc = Kasa.OlayBekle(f, "yazdirma_sonuc", 6).Last();
             Assert.False(sonuc.GetProperty("ok").GetBoolean());
             Assert.NotEqual("", sonuc.GetProperty("hata").GetString());
             Assert.StartsWith("%PDF", Encoding.ASCII.GetString(Basilan("Fis", () => Kasa.Tikla(f, "url_yazdir"))));
