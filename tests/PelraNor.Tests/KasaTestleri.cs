@@ -58,6 +58,7 @@ public class KasaTestleri
         {
             Kasa.Dugme(f, "btnGeri");
             Kasa.SayfaBekle(f, "/index");
+            Ui.Bekle(() => Ui.Core(f).CanGoForward, "ileri gidilebilir");
             Kasa.Dugme(f, "btnIleri");
             Kasa.SayfaBekle(f, "/pos/pos.php");
             Ui.Betik(f, "window.__iz=1");
@@ -93,7 +94,7 @@ public class KasaTestleri
             var pop = Ui.Calistir(() => f.OwnedForms.OfType<PopupForm>().First());
             string metin = "";
             for (int i = 0; i < 50 && !metin.Contains("Açılır pencere"); i++, Thread.Sleep(200))
-                metin = Ui.Sonuc(() => pop.CoreWebView2.ExecuteScriptAsync("document.body?document.body.innerText:''"));
+                metin = System.Text.Json.JsonSerializer.Deserialize<string>(Ui.Sonuc(() => pop.CoreWebView2.ExecuteScriptAsync("document.body?document.body.innerText:''")))!;
             Assert.Contains("Açılır pencere", metin);
             Ui.Calistir(() => pop.Close());
         }
