@@ -81,7 +81,7 @@ internal static class Ui
     {
         var f = Calistir(() => { var a = new AnaForm(Temel, "localhost:" + Kapi, kullanici, "1234"); a.Show(); return a; });
         try { Bekle(() => Al(f, "kasaPerde") is null && (Core(f)?.Source ?? "").EndsWith("pos/pos.php"), "kasa ekranı"); }
-        catch { Kasa.Kapat(f); throw; }
+        catch { Kasa.Kapat(f); throw new TimeoutException("kasa ekranı açılmadı: " + string.Join(" / ", Mesajlar)); }
         return f;
     }
 }

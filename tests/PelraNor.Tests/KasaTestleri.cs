@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Text;
 using PelraNor;
 using Xunit;
@@ -48,6 +49,19 @@ public class KasaTestleri
             Assert.Equal("true", Ui.Betik(f, "!!document.getElementById('firmaSecForm')"));
         }
         finally { Kasa.Kapat(f); }
+        // Aynı kullanıcının başka yerde açık oturumu: soru kullanıcıya bırakılır, "Vazgeç" çıkış sayılır
+        var baska = new HttpClient(new HttpClientHandler { CookieContainer = new System.Net.CookieContainer() });
+        baska.PostAsync(Ui.Temel + "index", new FormUrlEncodedContent(new Dictionary<string, string> { ["kullaniciadi"] = "tek", ["sifre"] = "1234" })).Wait();
+        f = Ac("tek", "1234");
+        try
+        {
+            Ui.Bekle(() => Ui.Gunluk.Substring(bas).Contains("perde kalkti — oturum sorusu"), "oturum sorusu");
+            Assert.Equal("true", Ui.Betik(f, "!!document.getElementById('soSecimForm')"));
+            Ui.Betik(f, "document.querySelector('a[href*=vazgec]').click()");
+            Ui.Bekle(() => f.IsDisposed, "vazgeç");
+            Assert.True(f.FirmaDegistir);
+        }
+        finally { Kasa.Kapat(f); baska.GetAsync(Ui.Temel + "logout").Wait(); }
     }
 
     [Fact]

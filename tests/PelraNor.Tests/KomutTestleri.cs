@@ -53,6 +53,13 @@ public class KomutTestleri
             Ui.Betik(f, "window.chrome.webview.postMessage(JSON.stringify({cmd:'ham_yazdir',veri:'yabanci'}))");
             Thread.Sleep(1500);
             Assert.False(File.Exists(Ui.YaziciDosyasi("Fis")));
+            // Ctrl+T ve Ctrl+W her kökende çalışır
+            var sekmeler = (System.Collections.IList)Ui.Al(f, "sekmeler")!;
+            Ui.Betik(f, "window.dispatchEvent(new KeyboardEvent('keydown',{key:'t',ctrlKey:true}))");
+            Ui.Bekle(() => sekmeler.Count == 2, "Ctrl+T");
+            Kasa.SayfaBekle(f, "/");
+            Ui.Betik(f, "window.dispatchEvent(new KeyboardEvent('keydown',{key:'w',ctrlKey:true}))");
+            Ui.Bekle(() => sekmeler.Count == 1, "Ctrl+W");
         }
         finally { Kasa.Kapat(f); }
     }
