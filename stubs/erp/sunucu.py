@@ -43,22 +43,24 @@ def bilgi(o):
 
 
 # Şube ve yıl listeleri firma seçilince sunucudan (subeler?firma=ID) doldurulur; hiçbiri önceden seçili değil.
+# Dinleyici formdan önce, belgeye kurulur: firma kutusu daha sayfa yüklenirken değişse de liste gelir.
 FIRMA_JS = '''<script>
-var ff=document.getElementById('secili_firma'),sb=document.getElementById('secili_sube'),yl=document.getElementById('secili_yillar');
-ff.addEventListener('change',function(){sb.innerHTML='';yl.innerHTML='';if(!ff.value)return;
-fetch('/subeler?firma='+encodeURIComponent(ff.value)).then(function(r){return r.json()}).then(function(j){
-sb.innerHTML='';yl.innerHTML='';sb.add(new Option('',''));
-j.subeler.forEach(function(s){sb.add(new Option(s.ad,s.id))});j.yillar.forEach(function(y){yl.add(new Option(y,y))});});});
+document.addEventListener('change',function(ev){if(ev.target.id!=='secili_firma')return;var v=ev.target.value;
+function bos(){var k=[document.getElementById('secili_sube'),document.getElementById('secili_yillar')];k.forEach(function(x){if(x)x.innerHTML=''});return k;}
+bos();if(!v)return;
+fetch('/subeler?firma='+encodeURIComponent(v)).then(function(r){return r.json()}).then(function(j){
+var k=bos();k[0].add(new Option('',''));
+j.subeler.forEach(function(s){k[0].add(new Option(s.ad,s.id))});j.yillar.forEach(function(y){k[1].add(new Option(y,y))});});});
 </script>'''
 
 
 def firma_sayfa(o, h=''):
     fs = ''.join(f'<option value="{e(f["id"])}">{e(f["ad"])}</option>' for f in firmalar(o['k']))
-    return sayfa('Firma Seçimi', f'<h2>Firma seçimi</h2>{hp(h)}<form id="firmaSecForm" method="post" action="/index">'
+    return sayfa('Firma Seçimi', f'<h2>Firma seçimi</h2>{hp(h)}{FIRMA_JS}<form id="firmaSecForm" method="post" action="/index">'
                  f'<select id="secili_firma" name="secili_firma"><option value=""></option>{fs}</select> '
                  '<select id="secili_sube" name="secili_sube"></select> '
                  '<select id="secili_yillar" name="secili_yillar" multiple></select> '
-                 '<button name="firma_sec" value="1">Devam</button></form>' + FIRMA_JS)
+                 '<button name="firma_sec" value="1">Devam</button></form>')
 
 
 BELGELER = '<a href="/belge/rapor.pdf">Rapor (PDF)</a> · <a href="/belge/rapor.csv">Rapor (CSV)</a> · <a href="/logout">Çıkış</a>'

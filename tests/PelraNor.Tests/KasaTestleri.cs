@@ -125,6 +125,7 @@ public class KasaTestleri
             Kasa.Dugme(f, "btnZoomArt");
             Assert.Equal("%110", Ui.Calistir(() => ((Label)Ui.Al(f, "lblZoom")!).Text));
             Assert.Equal(1.1, Ayarlar.Yukle().Zoom);
+            for (int i = 0; i < 50 && int.Parse(Ui.Betik(f, "window.innerWidth")) >= int.Parse(genislik); i++) Thread.Sleep(100);
             Assert.True(int.Parse(Ui.Betik(f, "window.innerWidth")) < int.Parse(genislik));
             Kasa.Tikla(f, "yeni_sekme");
             Kasa.SayfaBekle(f, "/");
