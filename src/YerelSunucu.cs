@@ -43,12 +43,7 @@ namespace PelraNor
             // as "not installed".
             return null;
         }
-        static string KayitDosyasi()
-        {
-            string d = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PelraNor");
-            if (!Directory.Exists(d)) Directory.CreateDirectory(d);
-            return Path.Combine(d, "sunucu.txt");
-        }
+        static string KayitDosyasi() => Path.Combine(Ayarlar.Klasor(), "sunucu.txt");
         internal static bool Kurulu(string klasor)
         {
             try
