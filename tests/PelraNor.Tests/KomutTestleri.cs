@@ -122,15 +122,18 @@ public class KomutTestleri
         f = Ui.KasaAc();
         try
         {
-            Ui.Calistir(() => f.Close());
-            string sor = "document.getElementById('hbMsOnay')?document.getElementById('hbMsOnay').innerText:''";
-            for (int i = 0; i < 50 && !Ui.Betik(f, sor).Contains("kapatılsın mı"); i++) Thread.Sleep(200);
-            Ui.Betik(f, "[].filter.call(document.querySelectorAll('#hbMsOnay button'),function(b){return b.textContent==='Vazgeç';})[0].click()");
+            // Kapatma düğmesi sayfada sorar; cevap sayfadaki düğmeyle verilir
+            void KapatVeCevapla(string dugme)
+            {
+                Ui.Calistir(() => f.Close());
+                string sor = "document.getElementById('hbMsOnay')?document.getElementById('hbMsOnay').innerText:''";
+                for (int i = 0; i < 50 && !Ui.Betik(f, sor).Contains("kapatılsın mı"); i++) Thread.Sleep(200);
+                Ui.Betik(f, "[].filter.call(document.querySelectorAll('#hbMsOnay button'),function(b){return b.textContent==='" + dugme + "';})[0].click()");
+            }
+            KapatVeCevapla("Vazgeç");
             Thread.Sleep(1000);
             Assert.False(Ui.Calistir(() => f.IsDisposed));
-            Ui.Calistir(() => f.Close());
-            for (int i = 0; i < 50 && !Ui.Betik(f, sor).Contains("kapatılsın mı"); i++) Thread.Sleep(200);
-            Ui.Betik(f, "[].filter.call(document.querySelectorAll('#hbMsOnay button'),function(b){return b.textContent==='Evet, kapat';})[0].click()");
+            KapatVeCevapla("Evet, kapat");
             Ui.Bekle(() => f.IsDisposed, "kapandı");
             Assert.False(f.FirmaDegistir);
         }
