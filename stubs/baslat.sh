@@ -11,7 +11,7 @@ erp=
 if ! (exec 3<>/dev/tcp/127.0.0.1/$kapi) 2>/dev/null; then
   python3 "$kok/stubs/erp/sunucu.py" "$kapi" > /tmp/pelranor-erp.log 2>&1 & erp=$!
 fi
-source "$kok/stubs/barkod/barkod.sh" > /dev/null || exit 1
+source "$kok/stubs/barkod/barkod.sh" "" > /dev/null || exit 1
 trap 'kill $erp $BARKOD_PID 2>/dev/null' EXIT
 echo "ERP: localhost:$kapi  kullanıcılar: tek/1234, cok/1234   barkod: printf '8690000000017\\r' > $BARKOD_UC" >&2
 export PATH=$kok/stubs:$PATH MONO_IOMAP=all
