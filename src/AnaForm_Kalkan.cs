@@ -195,6 +195,7 @@ public partial class AnaForm
                     break;
                 }
                 case "log":
+                    KasaGunluk("sayfa | " + (kok.TryGetProperty("metin", out var metin) ? metin.GetString() : ""));
                     break;
                 case "yeni_sekme":
                     _ = SekmeOlustur(temelAdres, true);

@@ -45,6 +45,8 @@ public class KomutTestleri
             Assert.NotEqual("", sonuc.GetProperty("hata").GetString());
             Assert.StartsWith("%PDF", Encoding.ASCII.GetString(Basilan("Fis", () => Kasa.Tikla(f, "url_yazdir"))));
             Assert.StartsWith("%PDF", Encoding.ASCII.GetString(Basilan("Fis", () => Kasa.Tikla(f, "sayfa_yazdir"))));
+            Kasa.Tikla(f, "log");
+            Ui.Bekle(() => Ui.Gunluk.Contains("sayfa | Kasa ekranından deneme"), "sayfanın günlük satırı");
             // Başka köken: köprü nesnesi yok, elle gönderilen komut yok sayılır
             Ui.Calistir(() => Ui.Core(f).Navigate("http://127.0.0.1:" + Ui.Kapi + "/index"));
             Kasa.SayfaBekle(f, "/index");
