@@ -39,12 +39,11 @@ public partial class AnaForm
         // Tıklama ve sürükleme sekmenin düğmesine de verilir: başlık etiketinin üstünde çalışsın.
         s.Baslik.Click += (_, _) => SekmeSec(s);
         s.Kutu.Click += (_, _) => SekmeSec(s);
-        // Middle click closes the tab; left click selects it and starts a drag, which MouseMove
+        // Middle click closes the tab on release; left click selects it and starts a drag, which MouseMove
         // turns into reordering.
         MouseEventHandler dn = (_, e) =>
         {
-            if (e.Button == MouseButtons.Middle) SekmeKapat(s);
-            else if (e.Button == MouseButtons.Left) { surukleniyor = s; SekmeSec(s); }
+            if (e.Button == MouseButtons.Left) { surukleniyor = s; SekmeSec(s); }
         };
         MouseEventHandler mv = (_, _) =>
         {
@@ -58,7 +57,11 @@ public partial class AnaForm
                 sekmeler.RemoveAt(eski); sekmeler.Insert(hedef, surukleniyor); SeridiDuzenle();
             }
         };
-        MouseEventHandler up = (_, _) => surukleniyor = null;
+        MouseEventHandler up = (_, e) =>
+        {
+            surukleniyor = null;
+            if (e.Button == MouseButtons.Middle) SekmeKapat(s);
+        };
         s.Kutu.MouseDown += dn; s.Baslik.MouseDown += dn;
         s.Kutu.MouseMove += mv; s.Baslik.MouseMove += mv;
         s.Kutu.MouseUp += up;   s.Baslik.MouseUp += up;

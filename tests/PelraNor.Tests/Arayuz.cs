@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Runtime.InteropServices;
 using PelraNor;
 using System.Text.Json;
 
@@ -66,6 +67,31 @@ internal static class Ui
     }
     public static object? Cagir(object o, string ad, params object?[] a) =>
         o.GetType().GetMethod(ad, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)!.Invoke(o, a);
+
+    // Gerçek X fare olayları (XTEST): işaretçi denetimin noktasına gider; düğme verilirse basılır, "basili" ms sonra bırakılır
+    [DllImport("libX11.so.6")] private static extern IntPtr XOpenDisplay(IntPtr ad);
+    [DllImport("libX11.so.6")] private static extern int XFlush(IntPtr d);
+    [DllImport("libXtst.so.6")] private static extern int XTestFakeMotionEvent(IntPtr d, int ekran, int x, int y, UIntPtr gecikme);
+    [DllImport("libXtst.so.6")] private static extern int XTestFakeButtonEvent(IntPtr d, uint dugme, bool bas, UIntPtr gecikme);
+    private static readonly Lazy<IntPtr> ekran = new Lazy<IntPtr>(() => XOpenDisplay(IntPtr.Zero));
+    public static void Fare(Control c, Point nokta, uint dugme = 0, int basili = 100)
+    {
+        var p = Calistir(() => c.PointToScreen(nokta));
+        XTestFakeMotionEvent(ekran.Value, -1, p.X, p.Y, UIntPtr.Zero);
+        XFlush(ekran.Value);
+        if (dugme == 0) return;
+        XTestFakeButtonEvent(ekran.Value, dugme, true, UIntPtr.Zero);
+        XFlush(ekran.Value);
+        Thread.Sleep(basili);
+        XTestFakeButtonEvent(ekran.Value, dugme, false, UIntPtr.Zero);
+        XFlush(ekran.Value);
+    }
+    // Sayfadaki öğeye gerçek X tıklaması (yakınlaştırma hesaba katılır)
+    public static void SayfadaTikla(AnaForm f, string id)
+    {
+        var n = Metin(f, "(function(){var b=document.getElementById('" + id + "').getBoundingClientRect(),z=devicePixelRatio;return Math.round((b.x+b.width/2)*z)+' '+Math.round((b.y+b.height/2)*z)})()").Split(' ');
+        Fare(Calistir(() => (Control)Al(f, "AktifWeb")!), new Point(int.Parse(n[0]), int.Parse(n[1])), 1);
+    }
 
     public static Microsoft.Web.WebView2.Core.CoreWebView2 Core(AnaForm f) => (Microsoft.Web.WebView2.Core.CoreWebView2)Al(f, "AktifCore")!;
     public static string Adres(AnaForm f) => Calistir(() => Core(f).Source);

@@ -96,13 +96,16 @@ public class KasaTestleri
             Ui.Bekle(() => sekmeler.Count == 2 && ((Panel)Ui.Al(f, "sekmeSerit")!).Visible, "yeni sekme");
             Kasa.SayfaBekle(f, "/");
             Ui.Bekle(() => ((Label)Ui.Al(sekmeler[1]!, "Baslik")!).Text == "Ana Sayfa", "sekme başlığı");
-            Ui.Betik(f, "Kabuk.gonder('sekme_kapat')");
-            Ui.Bekle(() => sekmeler.Count == 1, "sekme kapandı");
+            Ui.Calistir(() => ((Button)Ui.Al(sekmeler[1]!, "Kapat")!).PerformClick());
+            Ui.Bekle(() => sekmeler.Count == 1, "✕ ile kapandı");
             Kasa.Tikla(f, "yeni_pencere");
             Ui.Bekle(() => sekmeler.Count == 2, "target=_blank yeni sekmede");
             Kasa.SayfaBekle(f, "/index");
-            Ui.Calistir(() => ((Button)Ui.Al(sekmeler[1]!, "Kapat")!).PerformClick());
-            Ui.Bekle(() => sekmeler.Count == 1 && !((Panel)Ui.Al(f, "sekmeSerit")!).Visible, "✕ ile kapandı");
+            // Orta tıkla kapanır (basılıp hemen bırakılır); kalan sayfa tıklamaları almaya devam eder
+            Ui.Fare((Label)Ui.Al(sekmeler[1]!, "Baslik")!, new Point(20, 10), 2, 0);
+            Ui.Bekle(() => sekmeler.Count == 1 && !((Panel)Ui.Al(f, "sekmeSerit")!).Visible, "orta tıkla kapandı");
+            Ui.SayfadaTikla(f, "ping");
+            Kasa.OlayBekle(f, "pong");
             Kasa.Tikla(f, "acilir");
             Ui.Bekle(() => f.OwnedForms.OfType<PopupForm>().Any(), "açılır pencere");
             var pop = Ui.Calistir(() => f.OwnedForms.OfType<PopupForm>().First());
