@@ -602,6 +602,9 @@ public partial class AnaForm
         {
             if (toplandi) return;
             toplandi = true;
+            // Mono, Close() ile kapanan menüyü klavye yakalayıcısı olarak tutar; menü atılmadan önce bırakılır
+            var yakalayici = typeof(Application).GetProperty("KeyboardCapture", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            if (yakalayici?.GetValue(null) == m) yakalayici.SetValue(null, null);
             if (ReferenceEquals(programMenu, m)) programMenu = null;
             try { if (!kalkan.IsDisposed) { kalkan.Hide(); kalkan.Dispose(); } } catch { }
             try

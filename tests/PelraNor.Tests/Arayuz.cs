@@ -103,9 +103,10 @@ internal static class Ui
         JsonDocument.Parse(Metin(f, "JSON.stringify([].map.call(document.querySelectorAll('#olaylar li'),function(l){return JSON.parse(l.textContent);}))")).RootElement;
 
     // Program açılıp kasa ekranına ve perdenin kalkmasına kadar bekler
-    public static AnaForm KasaAc(string kullanici = "tek")
+    public static AnaForm KasaAc(string kullanici = "tek", Action<AnaForm>? ac = null)
     {
-        var f = Calistir(() => { var a = new AnaForm(Temel, "localhost:" + Kapi, kullanici, "1234"); a.Show(); return a; });
+        var f = Calistir(() => new AnaForm(Temel, "localhost:" + Kapi, kullanici, "1234"));
+        (ac ?? (a => Calistir(() => a.Show())))(f);
         try { Bekle(() => Al(f, "kasaPerde") is null && (Core(f)?.Source ?? "").EndsWith("pos/pos.php"), "kasa ekranı"); }
         catch { Kasa.Kapat(f); throw new TimeoutException("kasa ekranı açılmadı: " + string.Join(" / ", Mesajlar)); }
         return f;

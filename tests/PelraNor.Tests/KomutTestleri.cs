@@ -161,7 +161,9 @@ public class KomutTestleri
     {
         int bas = Ui.Gunluk.Length;
         AnaForm.DenemeKipi = true;
-        var f = Ui.KasaAc();
+        Exception? hata = null;
+        // Program.Main gibi kalıcı pencere döngüsünde
+        var f = Ui.KasaAc(ac: a => Kasa.Gonder(() => { try { a.ShowDialog(); } catch (Exception ex) { hata = ex; } finally { a.Dispose(); } }));
         try
         {
             string pdf = Path.Combine(Path.GetTempPath(), "fis_" + Guid.NewGuid().ToString("N") + ".pdf");
@@ -169,10 +171,13 @@ public class KomutTestleri
             Ui.Bekle(() => File.Exists(pdf), "pdf");
             Assert.StartsWith("%PDF", File.ReadAllText(pdf));
             Ui.Calistir(() => f.TamEkranDene());
+            // Menü imlecin yerinde, kalkana gönderilen tıklamanın (300,300) üstünde açılır
+            Ui.Fare(f, new Point(260, 260));
             Kasa.Tikla(f, "deneme_menu");
             Ui.Bekle(() => Ui.Gunluk.Substring(bas).Contains("menu denemesi | sayfaya tik"), "menü denemesi");
-            Kasa.Tikla(f, "deneme_cikis");
-            Ui.Bekle(() => f.IsDisposed, "deneme çıkışı");
+            Ui.SayfadaTikla(f, "deneme_cikis");
+            Ui.Bekle(() => f.IsDisposed || hata is not null, "deneme çıkışı");
+            Assert.Null(hata);
             string g = Ui.Gunluk.Substring(bas);
             Assert.Contains("url_yazdir PDF | ok=True | en=58mm", g);
             Assert.Contains("tam ekran denemesi | acik  : kenar=None", g);
