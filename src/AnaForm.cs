@@ -124,6 +124,8 @@ public partial class AnaForm : Form
     /// </summary>
     private readonly Dictionary<string, TaskCompletionSource<bool>> onayBekleyen = new Dictionary<string, TaskCompletionSource<bool>>();
     private FormWindowState tamEkranOncesiDurum = FormWindowState.Maximized;
+    private Rectangle tamEkranOncesiSinir;
+    private readonly ToolTip baslikIpucu = new ToolTip();
 
     /// <summary>
     /// Zoom steps the +/− buttons move between; a stored zoom that is not on the list snaps to its

@@ -108,7 +108,7 @@ public partial class AnaForm
         {
             string b = core.DocumentTitle;
             s.Baslik.Text = string.IsNullOrWhiteSpace(b) ? "Sayfa" : b;
-            new ToolTip().SetToolTip(s.Baslik, s.Baslik.Text);
+            baslikIpucu.SetToolTip(s.Baslik, s.Baslik.Text);
         };
         // Zoom, navigasyon bittikten sonra uygulanır
         core.NavigationStarting += (_, e) =>
@@ -712,12 +712,15 @@ public partial class AnaForm
                 // The window must be Normal before it is borderless, otherwise setting Bounds has
                 // no effect on a maximised window.
                 WindowState = FormWindowState.Normal;
+                // Normal sınırlar tam ekran bitince geri konur
+                tamEkranOncesiSinir = Bounds;
                 FormBorderStyle = FormBorderStyle.None;
                 Bounds = Screen.FromControl(this).Bounds;
             }
             else
             {
                 FormBorderStyle = FormBorderStyle.Sizable;
+                Bounds = tamEkranOncesiSinir;
                 WindowState = tamEkranOncesiDurum;
                 ustBar.Visible = true;
                 sekmeSerit.Visible = sekmeler.Count > 1;

@@ -148,10 +148,11 @@ public class KomutTestleri
         var f = Ui.KasaAc();
         try
         {
+            var sinir = Ui.Calistir(() => f.Bounds);
             Kasa.Tikla(f, "tam_ekran");
             Ui.Bekle(() => !((Panel)Ui.Al(f, "ustBar")!).Visible && f.FormBorderStyle == FormBorderStyle.None, "tam ekran");
             Ui.Betik(f, "document.exitFullscreen()");
-            Ui.Bekle(() => ((Panel)Ui.Al(f, "ustBar")!).Visible && f.FormBorderStyle == FormBorderStyle.Sizable, "tam ekrandan çıkış");
+            Ui.Bekle(() => ((Panel)Ui.Al(f, "ustBar")!).Visible && f.FormBorderStyle == FormBorderStyle.Sizable && f.Bounds == sinir, "tam ekrandan çıkış");
         }
         finally { Kasa.Kapat(f); }
     }
