@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using BIO = System.IO;
 
 namespace PelraNor;
 
@@ -48,9 +47,9 @@ public partial class AnaForm
         {
             try
             {
-                string klasor = BIO.Path.GetDirectoryName(Guncelleyici.ExeYolu()) ?? "";
-                if (BIO.File.Exists(BIO.Path.Combine(klasor, "hizmet.ps1")))
-                    BIO.File.WriteAllText(BIO.Path.Combine(klasor, "yedek.flag"), DateTime.Now.ToString("s"));
+                string klasor = Path.GetDirectoryName(Guncelleyici.ExeYolu()) ?? "";
+                if (File.Exists(Path.Combine(klasor, "hizmet.ps1")))
+                    File.WriteAllText(Path.Combine(klasor, "yedek.flag"), DateTime.Now.ToString("s"));
             }
             catch { }
         }
@@ -478,7 +477,7 @@ public partial class AnaForm
 
     private static void KasaGunluk(string satir)
     {
-        try { BIO.File.AppendAllText(BIO.Path.Combine(Ayarlar.Klasor(), "kasa.log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + "  " + satir + Environment.NewLine); }
+        try { File.AppendAllText(Path.Combine(Ayarlar.Klasor(), "kasa.log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + "  " + satir + Environment.NewLine); }
         catch { }
     }
 

@@ -3,7 +3,6 @@ using Microsoft.Web.WebView2.WinForms;
 using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
-using BIO = System.IO;
 
 namespace PelraNor;
 
@@ -88,7 +87,7 @@ public partial class AnaForm
         {
             try
             {
-                var ad = BIO.Path.GetFileName(ev.ResultFilePath);
+                var ad = Path.GetFileName(ev.ResultFilePath);
                 if (string.IsNullOrEmpty(ad)) ad = "indirilen";
                 // The suggested file name is kept, but the file always goes to the Downloads
                 // folder; an existing name gets a " (n)" suffix.
@@ -99,7 +98,7 @@ public partial class AnaForm
                     // StateChanged can fire after the form is gone, so the status update only runs
                     // while the window handle exists.
                     if (op.State == CoreWebView2DownloadState.Completed && IsHandleCreated)
-                        BeginInvoke(() => DurumGoster("İndirildi: " + BIO.Path.GetFileName(op.ResultFilePath), true));
+                        BeginInvoke(() => DurumGoster("İndirildi: " + Path.GetFileName(op.ResultFilePath), true));
                 };
             }
             catch { }
@@ -405,24 +404,24 @@ public partial class AnaForm
 
     private static string IndirilenlerKlasoru()
     {
-        var k = BIO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
-        try { if (!BIO.Directory.Exists(k)) BIO.Directory.CreateDirectory(k); } catch { }
+        var k = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+        try { if (!Directory.Exists(k)) Directory.CreateDirectory(k); } catch { }
         return k;
     }
 
     private static string BenzersizYol(string klasor, string ad)
     {
-        var yol = BIO.Path.Combine(klasor, ad);
-        if (!BIO.File.Exists(yol)) return yol;
-        string aday = BIO.Path.GetFileNameWithoutExtension(ad), uz = BIO.Path.GetExtension(ad);
+        var yol = Path.Combine(klasor, ad);
+        if (!File.Exists(yol)) return yol;
+        string aday = Path.GetFileNameWithoutExtension(ad), uz = Path.GetExtension(ad);
         // Tries "name (1).ext" up to "name (999).ext", then falls back to a name with a
         // 6-character GUID suffix.
         for (int i = 1; i < 1000; i++)
         {
-            yol = BIO.Path.Combine(klasor, aday + " (" + i + ")" + uz);
-            if (!BIO.File.Exists(yol)) return yol;
+            yol = Path.Combine(klasor, aday + " (" + i + ")" + uz);
+            if (!File.Exists(yol)) return yol;
         }
-        return BIO.Path.Combine(klasor, aday + "_" + Guid.NewGuid().ToString("N")[..6] + uz);
+        return Path.Combine(klasor, aday + "_" + Guid.NewGuid().ToString("N")[..6] + uz);
     }
 
     // Açık belgeyi (PDF, Excel vb.) sekmenin oturum çerezleriyle sunucudan yeniden çeker ve İndirilenler
@@ -480,8 +479,8 @@ public partial class AnaForm
             string ad = DosyaAdiCoz(resp, uri);
             string hedef = BenzersizYol(IndirilenlerKlasoru(), ad);
             var veri = await resp.Content.ReadAsByteArrayAsync();
-            await Task.Run(() => BIO.File.WriteAllBytes(hedef, veri));
-            DurumGoster("İndirildi: " + BIO.Path.GetFileName(hedef), true);
+            await Task.Run(() => File.WriteAllBytes(hedef, veri));
+            DurumGoster("İndirildi: " + Path.GetFileName(hedef), true);
             if (MessageBox.Show("İndirildi:\r\n" + hedef + "\r\n\r\nDosyayı açmak ister misiniz?",
                 "İndirme Tamamlandı", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
             { try { Process.Start(new ProcessStartInfo { FileName = hedef, UseShellExecute = true }); } catch { } }
@@ -507,7 +506,7 @@ public partial class AnaForm
         catch { }
         if (string.IsNullOrEmpty(ad))
         {
-            ad = BIO.Path.GetFileName(uri.LocalPath);
+            ad = Path.GetFileName(uri.LocalPath);
             // A URL segment without an extension (such as "index") is not used as a file name.
             if (string.IsNullOrEmpty(ad) || !ad.Contains('.')) ad = null;
         }
@@ -520,7 +519,7 @@ public partial class AnaForm
         }
         // Characters that are invalid in file names are replaced, so a header-supplied name cannot
         // point outside the folder.
-        foreach (char c in BIO.Path.GetInvalidFileNameChars()) ad = ad.Replace(c, '_');
+        foreach (char c in Path.GetInvalidFileNameChars()) ad = ad.Replace(c, '_');
         return ad;
     }
 
@@ -656,7 +655,7 @@ public partial class AnaForm
                     await Task.Delay(250);
                     using var bmp = new Bitmap(cm.Width, cm.Height);
                     cm.DrawToBitmap(bmp, new Rectangle(Point.Empty, bmp.Size));
-                    bmp.Save(BIO.Path.Combine(BIO.Path.GetTempPath(), "hb_menu_" + (dark ? "koyu" : "acik") + ".png"));
+                    bmp.Save(Path.Combine(Path.GetTempPath(), "hb_menu_" + (dark ? "koyu" : "acik") + ".png"));
                     cm.Close();
                 }
                 catch (Exception ex) { KasaGunluk("menu resmi: " + ex.Message); }
