@@ -207,7 +207,7 @@ public partial class AnaForm
                     }));
                     break;
                 case "deneme_menu":
-                    if (DenemeKipi) BeginInvoke(new Action(DenemeMenu));
+                    if (DenemeKipi) BeginInvoke(DenemeMenu);
                     break;
                 case "deneme_cikis":
                     if (DenemeKipi) BeginInvoke(() => CikisYap(false));
